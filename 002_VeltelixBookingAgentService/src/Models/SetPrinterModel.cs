@@ -1,0 +1,7 @@
+namespace Veltelix.Booking.AgentService.Models
+{
+    public class SetPrinterModel
+    {        
+        public string PrinterName { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace Veltelix.Booking.AgentService.Models
+{
+    public class SetTokenModel
+    {
+        public string Token { get; set; }
+    }
+}

@@ -1,0 +1,9 @@
+namespace Veltelix.Booking.PaymentTerminal.Models
+{
+	/// <summary>
+	/// Empty request model; CloseShift takes no arguments.
+	/// </summary>
+	public class CloseShiftRequest
+	{
+	}
+}

@@ -1,0 +1,10 @@
+namespace Veltelix.Booking.ReceiptPrintingService.Enums
+{
+    /// <summary>
+    /// Lifecycle state of the printing service.
+    /// </summary>
+    public enum ReceiptPrintingServiceStatus
+    {
+        Enabled, Disabled, Corrupted, Running
+    }
+}

@@ -1,0 +1,29 @@
+using System.Collections.Concurrent;
+using Veltelix.PochtabankValidationClient.Interfaces;
+
+namespace Veltelix.PochtabankValidationClient
+{
+    public class PochtabankValidationApiClientFactory: IPochtabankValidationApiClientFactory
+    {
+        /// <summary>
+        /// One client per address and token pair, shared by all callers and kept until the factory
+        /// is disposed.
+        /// </summary>
+        private readonly ConcurrentDictionary<string, PochtabankValidationApiClient> _clients =
+            new ConcurrentDictionary<string, PochtabankValidationApiClient>();
+        public IPochtabankValidationApiClient GetClient(string baseAddress, string authToken)
+        {
+            var key = $"{baseAddress}:{authToken}";
+            // Under a race GetOrAdd may run the factory twice; only the stored client is returned.
+            return _clients.GetOrAdd(key, _ => new PochtabankValidationApiClient(baseAddress, authToken));
+        }
+
+        public void Dispose()
+        {
+            // Disposes every cached client, so clients handed out earlier must not be used
+            // afterwards.
+            foreach (var kv in _clients.Values) kv.Dispose();
+            _clients.Clear();
+        }
+    }
+}
