@@ -11,6 +11,7 @@ namespace Veltelix.Logger
         Notify,
         Warning,
         Hack,
-        Critical
+        Critical,
+        Error
     }
 }

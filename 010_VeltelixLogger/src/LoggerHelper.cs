@@ -5,7 +5,7 @@ namespace Veltelix.Logger
 {
     public static class LoggerHelper
     {
-        public static string ConvertToTag(LogLevel level)
+        public static string ConvertToTag(this LogLevel level)
         {
             // Produces tags like "log-level.warning"; renaming a LogLevel member changes the tag
             // backends filter on.
@@ -16,7 +16,7 @@ namespace Veltelix.Logger
         /// Recurses through InnerException, nesting each level under "inner"; any failure yields
         /// null instead of throwing.
         /// </summary>
-        public static Hashtable UnwindEx(Exception ex)
+        public static Hashtable UnwindEx(this Exception ex)
         {
             try
             {
