@@ -186,7 +186,7 @@ namespace Veltelix.Booking.ReceiptPrintingService
         {
             CheckState(true);
 
-            if (model.PaymentType == PaymentType.Virtual)
+            if (model.PaymentType == PaymentType.Cash)
             {
                 // The drawer limit is checked against the ticket total (price minus discount), not
                 // PaymentSum. E.g. two 500 tickets with 100 off each give 800.
@@ -360,7 +360,7 @@ namespace Veltelix.Booking.ReceiptPrintingService
                 throw new Exception("Can`t print return receipt with 0 price");
             }
 
-            if (model.PaymentType == PaymentType.Virtual)
+            if (model.PaymentType == PaymentType.Cash)
             {
                 // A refund takes cash out of the drawer, so it uses the outflow check, which only
                 // needs enough cash present.

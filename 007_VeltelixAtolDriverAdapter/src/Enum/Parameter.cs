@@ -25,6 +25,12 @@ namespace Veltelix.AtolDriverAdapter.Enum
         LibfptrPositionParamAgentType = 1222,
         LibfptrPositionParamInn = 1226,
         /// <summary>
+        /// Tags 1008, 1021 and 1203: the buyer's phone or e-mail, the cashier's name and INN.
+        /// </summary>
+        LibfptrBuyerEmailOrPhone = 1008,
+        LibfptrOperatorName = 1021,
+        LibfptrOperatorInn = 1203,
+        /// <summary>
         /// From here each id is 65536 plus an offset, one step per member; 65536 is 0x10000, so
         /// LibfptrParamModel at 65544 is offset 8.
         /// </summary>

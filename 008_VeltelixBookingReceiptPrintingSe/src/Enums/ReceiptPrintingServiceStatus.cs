@@ -5,6 +5,6 @@ namespace Veltelix.Booking.ReceiptPrintingService.Enums
     /// </summary>
     public enum ReceiptPrintingServiceStatus
     {
-        Enabled, Disabled, Corrupted, Running
+        Enabled, Disabled, Corrupted, Running, NotInitialized
     }
 }

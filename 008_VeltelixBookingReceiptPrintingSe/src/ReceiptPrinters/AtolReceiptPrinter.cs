@@ -85,10 +85,10 @@ namespace Veltelix.Booking.ReceiptPrintingService.ReceiptPrinters
 
             var settings = new AtolSettings
             {
-                Model = SettingsModel.Model_Atol_Auto,
-                Port = SettingsPort.USB,
+                Model = SettingsModel.LibfptrModelAtolAuto,
+                Port = SettingsPort.LibfptrPortUsb,
                 ComFile = _comPort,
-                BaudRate = SettingsBaudRate.Baud_115200
+                BaudRate = SettingsBaudRate.LibfptrPortBr115200
             };
 
             // Settings must be applied before Open, because Open uses the model, port and baud
@@ -115,7 +115,7 @@ namespace Veltelix.Booking.ReceiptPrintingService.ReceiptPrinters
         {
             var shiftState = _atolDriver.GetShiftState();
             // An expired shift still counts as open, so callers can see it and close it.
-            if (shiftState.ShiftState == ShiftState.Open || shiftState.ShiftState == ShiftState.Expired)
+            if (shiftState.ShiftState == ShiftState.LibfptrSsOpened || shiftState.ShiftState == ShiftState.LibfptrSsExpired)
             {
                 return new ShiftStateInfo(true, shiftState.ShiftOpeningTime);
             }
@@ -177,7 +177,7 @@ namespace Veltelix.Booking.ReceiptPrintingService.ReceiptPrinters
                 Price = ticket.Price - ticket.Discount,
                 Quantity = 1,
                 Discount = ticket.Discount,
-                TaxType = TaxType.None,
+                TaxType = TaxType.LibfptrTaxNo,
                 AgentType = ticket.AgentType,
                 Inn = ticket.Inn,
                 ItemType = itemType
@@ -191,7 +191,7 @@ namespace Veltelix.Booking.ReceiptPrintingService.ReceiptPrinters
                 Name = CompanyCommissionLabel,
                 Price = commissionAmount,
                 Quantity = 1,
-                TaxType = TaxType.None,
+                TaxType = TaxType.LibfptrTaxNo,
                 AgentType = AgentType.None,
                 ItemType = ItemType.Service
             };
@@ -211,7 +211,7 @@ namespace Veltelix.Booking.ReceiptPrintingService.ReceiptPrinters
         private static PaymentType GetPaymentType(Enums.PaymentType orderPaymentType)
         {
             // Every payment type other than Cash is sent as electronic payment.
-            return orderPaymentType == Enums.PaymentType.Cash ? PaymentType.CashOrPaymentCard : PaymentType.Electron;
+            return orderPaymentType == Enums.PaymentType.Cash ? PaymentType.LibfptrPtCash : PaymentType.LibfptrPtElectronically;
         }
 
         /// <summary>
@@ -228,7 +228,7 @@ namespace Veltelix.Booking.ReceiptPrintingService.ReceiptPrinters
                 _atolDriver.RegisterPosition(CreateTicketPosition(ticket, model, itemType));
             }
 
-            if (receiptType == ReceiptType.Sales)
+            if (receiptType == ReceiptType.LibfptrRtSell)
             {
                 RegisterCommissionPosition(model.CompanyCommission);
             }
@@ -239,7 +239,7 @@ namespace Veltelix.Booking.ReceiptPrintingService.ReceiptPrinters
             // The footer is printed inside the fiscal receipt, after payment and before closing.
             _atolDriver.PrintText(new PrintTextParameters
             {
-                Alignment = ParameterAlignment.Center,
+                Alignment = ParameterAlignment.LibfptrAlignmentCenter,
                 Text = "Сайт проверки ФПД   www.nalog.ru"
             });
 
@@ -248,12 +248,12 @@ namespace Veltelix.Booking.ReceiptPrintingService.ReceiptPrinters
 
         public void PrintSellReceipt(OrderReceiptModel model, string receiptItemType)
         {
-            PrintReceipt(model, receiptItemType, ReceiptType.Sales);
+            PrintReceipt(model, receiptItemType, ReceiptType.LibfptrRtSell);
         }
 
         public void PrintReturnReceipt(OrderReceiptModel model, string receiptItemType)
         {
-            PrintReceipt(model, receiptItemType, ReceiptType.Return);
+            PrintReceipt(model, receiptItemType, ReceiptType.LibfptrRtSellReturn);
         }
 
         public void PrintSellCorrectionReceipt(SellCorrectionReceiptModel model)
@@ -266,7 +266,7 @@ namespace Veltelix.Booking.ReceiptPrintingService.ReceiptPrinters
             {
                 // Correction details must be registered before the receipt is opened.
                 _atolDriver.RegisterCorrectionInfo(model.CorrectionBasis, model.CorrectionDocumentNumber, model.CorrectionDocumentDate, model.CorrectionType);
-                _atolDriver.OpenReceipt(ReceiptType.IncomeCorrection, string.Empty, false);
+                _atolDriver.OpenReceipt(ReceiptType.LibfptrRtSellCorrection, string.Empty, false);
                 var convertedPaymentType = GetPaymentType(model.ReceiptToCorrect.PaymentType);
 
                 switch (version)
@@ -280,7 +280,7 @@ namespace Veltelix.Booking.ReceiptPrintingService.ReceiptPrinters
                             Name = "Коррекция чека",
                             Price = model.ReceiptToCorrect.PaymentSum,
                             Quantity = 1,
-                            TaxType = TaxType.None
+                            TaxType = TaxType.LibfptrTaxNo
                         });
 
                         _atolDriver.RegisterPayment(model.ReceiptToCorrect.PaymentSum, convertedPaymentType);
@@ -320,12 +320,12 @@ namespace Veltelix.Booking.ReceiptPrintingService.ReceiptPrinters
 
         public void PrintLastReceipt()
         {
-            _atolDriver.Report(ReportType.DuplicateReceipt);
+            _atolDriver.Report(ReportType.LibfptrRtLastDocument);
         }
 
         public void PrintXReport()
         {
-            _atolDriver.Report(ReportType.Xp);
+            _atolDriver.Report(ReportType.LibfptrRtX);
         }
 
         public void SetCashIncome(double sum)
@@ -373,9 +373,9 @@ namespace Veltelix.Booking.ReceiptPrintingService.ReceiptPrinters
         {
             switch (alignment)
             {
-                case PrintAlignment.Left: return ParameterAlignment.Left;
-                case PrintAlignment.Right: return ParameterAlignment.Right;
-                default: return ParameterAlignment.Center;
+                case PrintAlignment.Left: return ParameterAlignment.LibfptrAlignmentLeft;
+                case PrintAlignment.Right: return ParameterAlignment.LibfptrAlignmentRight;
+                default: return ParameterAlignment.LibfptrAlignmentCenter;
             }
         }
 
@@ -384,7 +384,7 @@ namespace Veltelix.Booking.ReceiptPrintingService.ReceiptPrinters
             _atolDriver.PrintText(new PrintTextParameters
             {
                 Alignment = GetParameterAlignment(alignment),
-                TextWrap = ParameterTextWrap.Word,
+                TextWrap = ParameterTextWrap.LibfptrTwWords,
                 Text = text
             });
         }
@@ -422,7 +422,7 @@ namespace Veltelix.Booking.ReceiptPrintingService.ReceiptPrinters
             _atolDriver.PrintPictureByNumber(new PrintPictureByNumberParameters
             {
                 PictureNumber = _pictureNumber,
-                Alignment = ParameterAlignment.Center
+                Alignment = ParameterAlignment.LibfptrAlignmentCenter
             });
         }
 
@@ -433,7 +433,7 @@ namespace Veltelix.Booking.ReceiptPrintingService.ReceiptPrinters
                 Value = barcode,
                 BarcodeType = BarcodeType.Code128,
                 BarcodePrintText = true,
-                Alignment = ParameterAlignment.Center
+                Alignment = ParameterAlignment.LibfptrAlignmentCenter
             });
         }
 
@@ -443,7 +443,7 @@ namespace Veltelix.Booking.ReceiptPrintingService.ReceiptPrinters
             {
                 Value = qrCode,
                 BarcodeType = BarcodeType.Qr,
-                Alignment = ParameterAlignment.Center,
+                Alignment = ParameterAlignment.LibfptrAlignmentCenter,
                 Scale = scale
             });
         }
@@ -479,7 +479,7 @@ namespace Veltelix.Booking.ReceiptPrintingService.ReceiptPrinters
             }
 
             // Если в конце сеанса не был закрыт чек - отменить
-            if (deviceStatus.ReceiptType != ReceiptType.None)
+            if (deviceStatus.ReceiptType != ReceiptType.LibfptrRtClosed)
             {
                 _atolDriver.CancelReceipt();
             }

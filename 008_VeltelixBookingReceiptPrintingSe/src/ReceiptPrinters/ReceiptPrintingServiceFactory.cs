@@ -4,8 +4,8 @@ using Veltelix.Logger;
 namespace Veltelix.Booking.ReceiptPrintingService.ReceiptPrinters
 {
     /// <summary>
-    /// Builds the printer for the configured vendor. Shtrih gets only the COM port, while Atol and
-    /// Mock also get the DLL folder path.
+    /// Builds the printer for the configured vendor. Shtrih and Atol get the COM port; the DLL folder
+    /// path is not used.
     /// </summary>
     public static class ReceiptPrintingServiceFactory
     {
@@ -15,15 +15,15 @@ namespace Veltelix.Booking.ReceiptPrintingService.ReceiptPrinters
             switch (receiptPrintingServiceType)
             {
                 case ReceiptPrintingServiceType.Mock:
-                    return new MockReceiptPrinter(receiptPrintingServiceDllFolderPath, logger);
+                    return new MockReceiptPrinter();
                 case ReceiptPrintingServiceType.Atol:
-                    return new AtolReceiptPrinter(receiptPrintingServiceCom, receiptPrintingServiceDllFolderPath, logger);
+                    return new AtolReceiptPrinter(receiptPrintingServiceCom, logger);
                 case ReceiptPrintingServiceType.Shtrih:
                     return new ShtrihReceiptPrinter(receiptPrintingServiceCom, logger);
                 // An unrecognised type falls back to the mock printer, which prints nothing to a
                 // fiscal device.
                 default:
-                    return new MockReceiptPrinter(receiptPrintingServiceDllFolderPath, logger);
+                    return new MockReceiptPrinter();
             }
         }
     }

@@ -70,7 +70,7 @@ namespace Veltelix.Booking.ReceiptPrintingService.ReceiptPrinters
         private void EnsureDriver()
         {
             _shtrihMDriver = _shtrihMDriver ??
-                            new ShtrihDriver(_comPort, SettingsBaudRate.Baud115200);
+                            new ShtrihDriver(_comPort, SettingsBaudRate.LibfptrPortBr115200);
         }
 
         /// <summary>
@@ -140,7 +140,7 @@ namespace Veltelix.Booking.ReceiptPrintingService.ReceiptPrinters
         /// Relies on PaymentType and TypeClose sharing numeric values: Cash = 0, Electronically =
         /// 1.
         /// </summary>
-        private static TypeClose GetTypeClose(PaymentType orderPaymentType) => (TypeClose)(int)orderPaymentType;
+        private static TypeClose GetTypeClose(Enums.PaymentType orderPaymentType) => (TypeClose)(int)orderPaymentType;
 
         /// <summary>
         /// Each ticket becomes one receipt position carrying its agent data and item type; a
@@ -201,10 +201,10 @@ namespace Veltelix.Booking.ReceiptPrintingService.ReceiptPrinters
             {
                 CorrectionBasis = model.CorrectionBasis,
                 CorrectionDate = model.CorrectionDocumentDate,
-                CorrectionType = model.CorrectionType,
+                CorrectionType = (ShtrihDriverAdapter.Enums.CorrectionType)model.CorrectionType,
                 DocumentNumber = model.CorrectionDocumentNumber,
                 Price = (decimal)model.ReceiptToCorrect.PaymentSum,
-                TypeClose = model.ReceiptToCorrect.PaymentType
+                TypeClose = GetTypeClose(model.ReceiptToCorrect.PaymentType)
             };
             _shtrihMDriver.PrintSellCorrectionReceipt(correctionInfo);
         }

@@ -96,6 +96,11 @@ namespace Veltelix.Booking.ReceiptPrintingService.Services
             Console.WriteLine("Printing last receipt");
         }
 
+        public void PrintPaymentTerminalReceipt(string text)
+        {
+            Console.WriteLine("Printing payment terminal receipt");
+        }
+
         public void PrintXReport()
         {
             Console.WriteLine("Printing x report");
