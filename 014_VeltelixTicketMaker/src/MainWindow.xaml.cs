@@ -4,7 +4,6 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Interop;
 using Veltelix.TicketGenerator;
-using Veltelix.TicketMaker.Config;
 using Point = System.Windows.Point;
 using System.Windows.Threading;
 using Veltelix.TicketMaker.ViewModel;
@@ -16,7 +15,7 @@ namespace Veltelix.TicketMaker
     /// <summary>
     /// Interaction logic for MainWindow.xaml
     /// </summary>
-    public partial class MainWindow : Window, ICursorCapture
+    public partial class MainWindow : Window, ViewModel.ICursorCapture
     {
         /// <summary>
         /// The three callbacks are set together by CaptureOnTicket and cleared together on mouse

@@ -26,6 +26,14 @@ namespace Veltelix.Booking.Core.Extensions
             }, new string[0]);
         }
 
+        public static void Write(this ILogger logger, object message)
+        {
+            logger.Write(new
+            {
+                Message = message
+            }, new string[0]);
+        }
+
 
         /// <summary>
         /// Details are logged as given alongside the message, with no tags.

@@ -1,6 +1,6 @@
 namespace Veltelix.Booking.Core.Helpers
 {
-    public class UrlHelper
+    public static class UrlHelper
     {
         /// <summary>
         /// Runs before first use, so the "http" flag and "server" switch are read once and later
@@ -29,7 +29,7 @@ namespace Veltelix.Booking.Core.Helpers
         /// A missing leading slash is added, so "api/x" and "/api/x" give the same URL; a null
         /// argument throws.
         /// </summary>
-        public static string ToAbsoluteUrl(string relativeUrl)
+        public static string ToAbsoluteUrl(this string relativeUrl)
         {
             if (!relativeUrl.StartsWith("/"))
             {

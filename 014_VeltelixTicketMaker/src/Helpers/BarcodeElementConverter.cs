@@ -23,7 +23,7 @@ namespace Veltelix.TicketMaker.Helpers
                 {
                     Height = vm.Height,
                     Width = vm.Width,
-                    Type = BarcodeType.Code128,
+                    Type = BarcodeType.Code128b,
                     Value = "{{Barcode}}"
                 }
             };

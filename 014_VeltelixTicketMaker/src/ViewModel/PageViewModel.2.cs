@@ -403,14 +403,14 @@ namespace Veltelix.TicketMaker.ViewModel
                 var height = ToElementYPosition(x.Y) - _startCaptureY;
 
                 // A rotated barcode swaps axes so width runs along the drag's vertical direction,
-                // e.g. Right turns a drag of (10, 30) into width 30, height -10.
-                if (selectedBarcode.Orientation.Orientation == Orientation.Right)
+                // e.g. VerticalDown turns a drag of (10, 30) into width 30, height -10.
+                if (selectedBarcode.Orientation.Orientation == Orientation.VerticalDown)
                 {
                     var widthBeforeTemp = width;
                     width = height;
                     height = -widthBeforeTemp;
                 }
-                else if (selectedBarcode.Orientation.Orientation == Orientation.Left)
+                else if (selectedBarcode.Orientation.Orientation == Orientation.VerticalUp)
                 {
                     var widthBeforeTemp = width;
                     width = -height;

@@ -8,7 +8,6 @@ using System.Runtime.CompilerServices;
 using System.Windows;
 using System.Windows.Controls;
 using Veltelix.TicketGenerator;
-using Veltelix.TicketMaker.Config;
 using DataGrid = System.Windows.Controls.DataGrid;
 using FontWeight = System.Windows.FontWeight;
 using Orientation = Veltelix.TicketGenerator.Orientation;
