@@ -17,7 +17,6 @@ using Veltelix.Booking.Core.Helpers;
 using Veltelix.Booking.Core.Printing;
 using Veltelix.Booking.Core.VeltelixApi;
 using Veltelix.Booking.Core.Services;
-using Veltelix.Booking.Core.Services.Printing;
 using Veltelix.Booking.PaymentTerminal;
 using Veltelix.Booking.PaymentTerminal.Enums;
 using Veltelix.Booking.ReceiptPrintingService;
@@ -325,9 +324,9 @@ namespace Veltelix.Booking.AgentService
                 return;
 
             ReceiptPrintingService.ReceiptServiceError -= StateSynchronizationController.OnPrintReceiptError;
-            // Dispose is only called when the service reports Ready; in any other state the event
+            // Dispose is only called when the service reports Running; in any other state the event
             // handler is detached but the instance is left as it is.
-            if (ReceiptPrintingServiceStatus == ReceiptPrintingServiceStatus.Ready)
+            if (ReceiptPrintingServiceStatus == ReceiptPrintingServiceStatus.Running)
             {
                 (ReceiptPrintingService as IDisposable)?.Dispose();
             }
@@ -367,8 +366,8 @@ namespace Veltelix.Booking.AgentService
         }
 
         /// <summary>
-        /// Mode is always read; the two department numbers are only read and checked in Booking
-        /// mode, where each must be an integer.
+        /// Mode is always read; the two department numbers are only read and checked in
+        /// BindDepartmentSelection mode, where each must be an integer.
         /// </summary>
         private void SetSberbankTerminalParameters(ref PaymentTerminalParameters paymentTerminalParameters)
         {
@@ -379,7 +378,7 @@ namespace Veltelix.Booking.AgentService
             }
 
             paymentTerminalParameters.SberbankTerminalMode = sberbankTerminalMode;
-            if (sberbankTerminalMode != SberbankTerminalMode.Booking)
+            if (sberbankTerminalMode != SberbankTerminalMode.BindDepartmentSelection)
                 return;
 
             string sberbankBookingCardDepartmentString = ConfigurationManager.AppSettings["SberbankBookingCardDepartment"];

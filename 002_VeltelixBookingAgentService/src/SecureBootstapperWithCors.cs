@@ -1,7 +1,5 @@
 using Nancy;
 using Nancy.Bootstrapper;
-using Nancy.Conventions;
-using Nancy.Diagnostics;
 using Nancy.Extensions;
 using Nancy.TinyIoc;
 using Veltelix.Booking.AgentService.Helpers;

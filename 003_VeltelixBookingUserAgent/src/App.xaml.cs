@@ -10,7 +10,7 @@ using System.Windows;
 
 namespace Veltelix.Booking.UserAgent
 {
-    public partial class App : Application
+    public partial class App : System.Windows.Application
     {
         private TaskbarIcon _trayIcon;
         private Runner _agent;

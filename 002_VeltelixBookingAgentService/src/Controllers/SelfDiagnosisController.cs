@@ -187,16 +187,16 @@ namespace Veltelix.Booking.AgentService.Controllers
             var serverName = string.Empty;
             try
             {
-                // A body that is not JSON, or has no "status" key, leaves serverName empty or
+                // A body that is not JSON, or has no "running" key, leaves serverName empty or
                 // null, and the check returns false.
-                serverName = JsonConvert.DeserializeObject<JObject>(responseContent)["status"]?.Value<string>();
+                serverName = JsonConvert.DeserializeObject<JObject>(responseContent)["running"]?.Value<string>();
             }
             catch
             {
                 // ignored
             }
 
-            return serverName == "Running";
+            return !string.IsNullOrEmpty(serverName);
         }
     }
 }
