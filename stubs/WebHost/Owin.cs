@@ -2,6 +2,7 @@
 // StartOptions). WebApp.Start calls the startup class's Configuration(IAppBuilder), then one HttpListener serves every
 // URL of StartOptions: a request goes to Nancy unless PerformPassThrough says so, else through CORS to SignalR.
 using System;
+using System.Threading;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -106,7 +107,7 @@ namespace Microsoft.Owin.Hosting
                     try { context = _listener.EndGetContext(result); }
                     catch (Exception) { context = null; }
                     if (_listener.IsListening) Accept();
-                    if (context != null) Serve(context);
+                    if (context != null) ThreadPool.QueueUserWorkItem(_ => Serve(context));
                 }, null);
             }
             catch (Exception) { }
@@ -147,7 +148,7 @@ namespace Microsoft.Owin.Hosting
             }
             catch (Exception)
             {
-                response.StatusCode = 500;
+                try { response.StatusCode = 500; } catch (Exception) { }
             }
             finally
             {

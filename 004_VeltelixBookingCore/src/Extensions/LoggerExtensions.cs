@@ -28,10 +28,7 @@ namespace Veltelix.Booking.Core.Extensions
 
         public static void Write(this ILogger logger, object message)
         {
-            logger.Write(new
-            {
-                Message = message
-            }, new string[0]);
+            logger.Write(message, new string[0]);
         }
 
 
