@@ -9,8 +9,8 @@ using Veltelix.Logger;
 namespace Veltelix.Booking.Core.Services
 {
     /// <summary>
-    /// Background thread that drives printing while any ticket printer is pending and idles in 10
-    /// ms sleeps otherwise.
+    /// Background thread that drives printing while any ticket printer is pending and printing is
+    /// not stopped, and idles in 10 ms sleeps otherwise.
     /// </summary>
     public class TicketPrintingQuenueService
     {
@@ -50,7 +50,7 @@ namespace Veltelix.Booking.Core.Services
             // kill the thread.
             while(true)
             {
-                if (_ticketPrintingDictionary.Count > 0)
+                if (_ticketPrintingDictionary.Count > 0 && !_printService.PrintingWasStopped)
                 {
                     _printService.PrintImage();
                 } 
