@@ -15,7 +15,7 @@ using Xunit;
 namespace Veltelix.Tests
 {
     /// <summary>
-    /// The agent as Program starts it: Runner builds the Application (App.config: Mock receipt printer and terminal)
+    /// The agent as Program starts it: Runner builds the Application (App.config: Mock receipt printer, DualConnector terminal)
     /// and WebApp.Start&lt;Startup&gt; serves it, here on free 127.0.0.1 ports, http and https.
     /// </summary>
     public class AgentFixture : IDisposable

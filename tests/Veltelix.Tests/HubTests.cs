@@ -1,0 +1,83 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Text.RegularExpressions;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using Veltelix.Booking.PaymentTerminal.Enums;
+using Veltelix.Booking.PaymentTerminal.Models;
+using Xunit;
+
+namespace Veltelix.Tests
+{
+    /// <summary>
+    /// The agent's hubs over the /signalr path that Startup maps. The tests' config sets PaymentTerminalType to
+    /// DualConnector (the tests csproj pokes it into 002's App.config copy), so Application builds that terminal.
+    /// </summary>
+    [Collection("Agent")]
+    public class HubTests
+    {
+        private readonly AgentFixture _agent;
+        private static readonly string Ribbon = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "mock-receipt-ribbon.txt");
+
+        public HubTests(AgentFixture agent) { _agent = agent; }
+
+        private string Connect() => (string)_agent.Json("/signalr/negotiate")["ConnectionToken"];
+
+        private JToken Call(string token, string hub, string method, object argument) =>
+            _agent.Json("/signalr/send?connectionToken=" + token, JsonConvert.SerializeObject(new { H = hub, M = method, A = new[] { argument }, I = "5" }));
+
+        // What the Mock printer appended to its ribbon while the action ran.
+        private static string Printed(Action action)
+        {
+            long from = File.Exists(Ribbon) ? new FileInfo(Ribbon).Length : 0;
+            action();
+            byte[] ribbon = File.ReadAllBytes(Ribbon);
+            return Encoding.UTF8.GetString(ribbon, (int)from, ribbon.Length - (int)from);
+        }
+
+        [Fact]
+        public void PaymentHub_PayRefundCloseShift_PrintSlipsOnTheMockPrinter()
+        {
+            var token = Connect();
+            JToken pay = null, refund = null, close = null;
+            string slips = Printed(() =>
+            {
+                pay = Call(token, "PaymentTerminalHub", "Pay", new PayRequest { Amount = 150.50m, PaymentType = PaymentType.BookingCard });
+                refund = Call(token, "PaymentTerminalHub", "Refund", new RefundRequest { Amount = 150.50m, Rrn = (string)pay["R"]["Rrn"] });
+            });
+
+            Assert.Equal("5", (string)pay["I"]);
+            Assert.Equal(150.5m, (decimal)pay["R"]["Amount"]);
+            Assert.Equal((string)pay["R"]["Rrn"], (string)refund["R"]["Rrn"]);
+            Assert.Equal(4, Regex.Matches(slips, "RRN: " + pay["R"]["Rrn"]).Count);
+            Assert.Contains("ИТОГИ ДНЯ", Printed(() => close = Call(token, "PaymentTerminalHub", "CloseShift", new CloseShiftRequest())));
+            Assert.Null(close["E"]);
+        }
+
+        [Fact]
+        public void PaymentHub_TerminalRefusal_IsTheHubErrorWithTheTerminalText()
+        {
+            var answer = Call(Connect(), "PaymentTerminalHub", "Refund", new RefundRequest { Amount = 1m, Rrn = "404" });
+
+            Assert.Equal("Операция с RRN 404 на сумму 1.00 не найдена", (string)answer["E"]);
+            Assert.Null(answer["R"]);
+        }
+
+        [Fact]
+        public void MessageHub_SendMessage_ReachesEveryPollingClient()
+        {
+            string sender = Connect(), other = Connect();
+
+            Assert.Null(Call(sender, "MessageRecievingHub", "SendMessage", "Касса 2: смена открыта")["E"]);
+
+            foreach (var token in new[] { sender, other })
+            {
+                var message = _agent.Json("/signalr/poll?connectionToken=" + token)["M"].Single();
+                Assert.Equal("broadCastToClients", (string)message["M"]);
+                Assert.Equal(new[] { "broadcast", "Касса 2: смена открыта" }, message["A"].Values<string>());
+            }
+        }
+    }
+}
