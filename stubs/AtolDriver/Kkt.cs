@@ -20,7 +20,7 @@ namespace AtolKkt
             Alignment = 65538, ReceiptType = 65545, ReportType = 65546, DiscountSum = 65562, PaymentType = 65564,
             PaymentSum = 65565, TaxType = 65569, Electronically = 65572, Barcode = 65576, BarcodeType = 65577,
             BarcodePrintText = 65578, PictureNumber = 65586, DataType = 65587, Time = 65590, ShiftState = 65592,
-            PaperPresent = 65594, DocumentNumber = 65598, ShiftNumber = 65599, ReceiptSum = 65600, Sum = 65613,
+            PaperPresent = 65594, ShiftNumber = 65599, Sum = 65613,
             DocumentsCount = 65625, FnFfdVersion = 65628, CommodityName = 65631, Price = 65632, Quantity = 65633,
             DocumentClosed = 65644, SettingId = 65650, SettingValue = 65651;
 
@@ -50,15 +50,13 @@ namespace AtolKkt
         /// <summary>libraryPath: the folder the vendor's native library would load from; the stand-in has none.</summary>
         public Kkt(string libraryPath)
         {
-            LibraryPath = libraryPath;
         }
 
-        public string LibraryPath { get; }
-        public Dictionary<string, string> Settings { get; } = new Dictionary<string, string>();
+        private readonly Dictionary<string, string> _settings = new Dictionary<string, string>();
         public int ErrorCode { get; private set; }
         public string ErrorDescription { get; private set; } = "Ошибок нет";
 
-        public void SetSetting(string name, string value) => Settings[name] = value;
+        public void SetSetting(string name, string value) => _settings[name] = value;
         public void SetParam(int id, object value) => _in[id] = value;
         public int GetParamInt(int id) => _out.TryGetValue(id, out var v) ? Convert.ToInt32(v) : 0;
         public double GetParamDouble(int id) => _out.TryGetValue(id, out var v) ? Convert.ToDouble(v) : 0;
@@ -229,8 +227,6 @@ namespace AtolKkt
                     _out[ReceiptType] = _receipt;
                     _out[ShiftState] = _shiftOpen ? (expired ? 2 : 1) : 0;
                     _out[ShiftNumber] = _shiftNumber;
-                    _out[DocumentNumber] = _documentNumber;
-                    _out[ReceiptSum] = _total;
                     _out[PaperPresent] = true;
                     _out[DocumentClosed] = _receipt == 0 && !_nonFiscal;
                     _out[FnFfdVersion] = _ffdVersion;
