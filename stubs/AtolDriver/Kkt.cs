@@ -30,10 +30,8 @@ namespace AtolKkt
 
         private static readonly Dictionary<int, string> ReceiptNames = new Dictionary<int, string>
         {
-            [1] = "ПРИХОД", [2] = "ВОЗВРАТ ПРИХОДА", [4] = "РАСХОД", [5] = "ВОЗВРАТ РАСХОДА",
-            [7] = "КОРРЕКЦИЯ ПРИХОДА", [10] = "КОРРЕКЦИЯ РАСХОДА"
+            [1] = "ПРИХОД", [2] = "ВОЗВРАТ ПРИХОДА", [7] = "КОРРЕКЦИЯ ПРИХОДА"
         };
-        private static readonly string[] TaxNames = { "НДС ПО СЕКЦИИ", "НДС 18%", "НДС 10%", "НДС 18/118", "НДС 10/110", "НДС 0%", "БЕЗ НДС" };
 
         private readonly Dictionary<int, object> _in = new Dictionary<int, object>();
         private readonly Dictionary<int, object> _out = new Dictionary<int, object>();
@@ -53,7 +51,6 @@ namespace AtolKkt
         }
 
         private readonly Dictionary<string, string> _settings = new Dictionary<string, string>();
-        public int ErrorCode { get; private set; }
         public string ErrorDescription { get; private set; } = "Ошибок нет";
 
         public void SetSetting(string name, string value) => _settings[name] = value;
@@ -95,8 +92,8 @@ namespace AtolKkt
             if (!ReceiptNames.ContainsKey(type)) throw new Refusal(9, "Неверный тип чека");
             _receipt = type;
             _total = _paidCash = _paidOther = 0;
-            Begin("КАССОВЫЙ ЧЕК" + (type == 7 || type == 10 ? " КОРРЕКЦИИ" : ""), ReceiptNames[type]);
-            if (type == 7 || type == 10)
+            Begin("КАССОВЫЙ ЧЕК" + (type == 7 ? " КОРРЕКЦИИ" : ""), ReceiptNames[type]);
+            if (type == 7)
                 Print("Коррекция: " + (Int(CorrectionType) == 0 ? "самостоятельно" : "по предписанию"),
                     $"Основание: {Str(CorrectionBasis)} №{Str(CorrectionDocument)} от " +
                     (_in.TryGetValue(CorrectionDate, out var date) ? ((DateTime)date).ToString("dd.MM.yyyy") : ""));
@@ -110,7 +107,7 @@ namespace AtolKkt
             var price = Num(Price);
             var quantity = Num(Quantity);
             _total += price * quantity;
-            Print(Str(CommodityName), $"{quantity} x {Money(price)} = {Money(price * quantity)}", TaxNames.ElementAtOrDefault(Int(TaxType)) ?? "");
+            Print(Str(CommodityName), $"{quantity} x {Money(price)} = {Money(price * quantity)}", Int(TaxType) == 6 ? "БЕЗ НДС" : "");
             if (Num(DiscountSum) > 0) Print("Скидка " + Money(Num(DiscountSum)));
             if (Str(AgentInn) != "") Print("ИНН поставщика " + Str(AgentInn));
         });
@@ -129,7 +126,7 @@ namespace AtolKkt
             if (_paidCash + _paidOther < _total - 0.001) throw new Refusal(7, "Сумма оплаты меньше суммы чека");
             if (_paidOther > _total + 0.001) throw new Refusal(8, "Безналичная оплата больше суммы чека");
             var change = _paidCash + _paidOther - _total;
-            var cashIn = _receipt == 2 || _receipt == 4 || _receipt == 10 ? change - _paidCash : _paidCash - change;
+            var cashIn = _receipt == 2 ? change - _paidCash : _paidCash - change;
             if (_cash + cashIn < -0.001) throw new Refusal(10, "Недостаточно наличности в кассе");
             _cash += cashIn;
             Print("ИТОГ =" + Money(_total));
@@ -256,19 +253,18 @@ namespace AtolKkt
             {
                 if (!_connected) throw new Refusal(1, "Нет связи с ККТ");
                 command();
-                ErrorCode = 0;
                 ErrorDescription = "Ошибок нет";
+                return 0;
             }
             catch (Refusal refusal)
             {
-                ErrorCode = refusal.Code;
                 ErrorDescription = refusal.Message;
+                return refusal.Code;
             }
             finally
             {
                 _in.Clear();
             }
-            return ErrorCode;
         }
 
         private void CashOperation(string title, double sum)
@@ -318,11 +314,12 @@ namespace AtolKkt
             File.AppendAllLines(_ribbonPath, lines);
         }
 
+        // Mode 1 wraps at words (at the width where a word is longer); mode 0 cuts the line at the width.
         private static IEnumerable<string> Wrap(string line, int mode)
         {
-            while (line.Length > LineWidth && mode != 0)
+            while (line.Length > LineWidth && mode == 1)
             {
-                var cut = mode == 1 && line.LastIndexOf(' ', LineWidth) > 0 ? line.LastIndexOf(' ', LineWidth) : LineWidth;
+                var cut = line.LastIndexOf(' ', LineWidth) > 0 ? line.LastIndexOf(' ', LineWidth) : LineWidth;
                 yield return line.Substring(0, cut);
                 line = line.Substring(cut).TrimStart();
             }

@@ -2,12 +2,12 @@
  * and for the two kernel32.dll calls the adapter makes (SetDllDirectory, GlobalFree); Mono maps
  * both DLL names to this library through Veltelix.SberbankPilotNtDriverAdapter.dll.config.
  * The pinpad counts as set up when the driver folder given to SetDllDirectory holds pinpad.conf
- * (lines "TerminalID=...", "Balance=<kopecks>", "Spasibo=<bonus kopecks>"); otherwise every call
+ * (lines "Balance=<kopecks>", "Spasibo=<bonus kopecks>"); otherwise every call
  * answers NOPINPAD (99). A purchase over Balance is refused with NO_MONEY (4451); one paid partly
  * by Spasibo bonuses answers SPASIBO (4353). A purchase waits suspended until commit or rollback,
  * a refund by RRN finds its purchase, and close_day reports (then clears) the day's operations
  * and totals, leaving out rolled-back purchases.
- * Exports only what the adapter calls. Build: gcc -shared -fPIC -o libpilot_nt.so pilot_nt.c */
+ * Exports only what the adapter's called methods reach. Build: gcc -shared -fPIC -o libpilot_nt.so pilot_nt.c */
 #include <stdio.h>
 #include <stdlib.h>
 #include <string.h>
@@ -63,14 +63,6 @@ void *GlobalFree(void *mem) { free(mem); return NULL; }
 int _SetConfigData(const char *data) { return SUCCESS; }
 int _TestPinpad(void) { return pinpad() ? SUCCESS : NOPINPAD; }
 void _Done(void) {}
-
-int _GetTerminalID(char *id)
-{
-    char text[9] = "";
-    if (conf("TerminalID", text, sizeof text) == -2) return NOPINPAD;
-    strcpy(id, text);
-    return SUCCESS;
-}
 
 static char *slip(const char *title, const char *body)
 {
@@ -135,7 +127,7 @@ int _SuspendTrx(int amount, const char *track2) { return move(amount, AUTHORIZED
 int _CommitTrx(int amount, const char *track2) { return move(amount, SUSPENDED, COMMITTED); }
 int _RollbackTrx(int amount, const char *track2) { return move(amount, SUSPENDED, ROLLED_BACK); }
 
-static int report(AUTHANSWER *a, const char *title, int close)
+int _close_day(AUTHANSWER *a)
 {
     char body[8192] = "", line[128];
     long sums[2] = {0, 0};
@@ -152,11 +144,9 @@ static int report(AUTHANSWER *a, const char *title, int close)
     snprintf(line, sizeof line, "ОПЛАТ: %d НА %ld.%02ld\nВОЗВРАТОВ: %d НА %ld.%02ld", counts[0],
              sums[0] / 100, sums[0] % 100, counts[1], sums[1] / 100, sums[1] % 100);
     strcat(body, line);
-    if (close) count = 0;
+    count = 0;
     strcpy(a->RCode, "00");
-    a->Check = slip(title, body);
+    a->Check = slip("СВЕРКА ИТОГОВ", body);
     return SUCCESS;
 }
 
-int _close_day(AUTHANSWER *a) { return report(a, "СВЕРКА ИТОГОВ", 1); }
-int _get_statistics(AUTHANSWER *a) { return report(a, "ОТЧЕТ БЕЗ ГАШЕНИЯ", 0); }

@@ -3,7 +3,7 @@
 //    GET /health-checking/check, with the login page that a request without a known session is redirected to
 //    (POST /login opens a session and answers its cookie, which is what a page hands the agent through /setToken);
 //  - the Pochtabank culture anti-fraud API as 011 calls it: POST /dbo/cultureantifraudservice/api/v1/validation.
-// Usage: mono Veltelix.Stubs.Servers.exe PORT [PORT...]   (every route on every port; zips are stored in ./uploads)
+// Usage: mono Veltelix.Stubs.Servers.exe PORT   (zips are stored in ./uploads)
 using System;
 using System.Collections.Concurrent;
 using System.IO;
@@ -29,15 +29,15 @@ namespace Veltelix.Stubs.Servers
 
         private static int Main(string[] args)
         {
-            if (args.Length == 0)
+            if (args.Length != 1)
             {
-                Console.Error.WriteLine("usage: mono Veltelix.Stubs.Servers.exe PORT [PORT...]");
+                Console.Error.WriteLine("usage: mono Veltelix.Stubs.Servers.exe PORT");
                 return 2;
             }
             var listener = new HttpListener();
-            foreach (var port in args) listener.Prefixes.Add($"http://127.0.0.1:{int.Parse(port)}/");
+            listener.Prefixes.Add($"http://127.0.0.1:{int.Parse(args[0])}/");
             listener.Start();
-            Console.WriteLine($"Listening on {string.Join(", ", listener.Prefixes)}; uploads go to {Uploads}");
+            Console.WriteLine($"Listening on {listener.Prefixes.Single()}; uploads go to {Uploads}");
             while (true)
             {
                 var context = listener.GetContext();

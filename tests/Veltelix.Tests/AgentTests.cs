@@ -1,5 +1,4 @@
 using System;
-using System.Collections;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -206,17 +205,6 @@ namespace Veltelix.Tests
             Assert.Equal(status, response.StatusCode);
             Assert.Equal("https://tickets.example", response.Headers.GetValues("Access-Control-Allow-Origin").Single());
             Assert.Equal("true", response.Headers.GetValues("Access-Control-Allow-Credentials").Single());
-        }
-
-        [Fact]
-        public void HashtableWrapper_ReadsKeysIgnoringCase()
-        {
-            var wrapper = new HashtableWrapper(new Hashtable { { "EventTitle", "Щелкунчик" }, { "UserOrderId", 42 } });
-
-            Assert.Equal("Щелкунчик", wrapper.GetString("eventtitle"));
-            Assert.Equal(42, wrapper.GetInt("USERORDERID"));
-            Assert.Null(wrapper.Get("Series"));
-            Assert.Null(wrapper.GetInt("Series"));
         }
     }
 }

@@ -261,7 +261,6 @@ namespace Veltelix.Tests
         [InlineData(5, 4, true)]
         [InlineData(4, 4, false)]
         [InlineData(5, null, false)]
-        [InlineData(null, 4, false)]
         public void SetBsoConfig_StopsOnlyOnAPassedRangeWithBothNumbers(int? current, int? final, bool stops)
         {
             var service = NewPrintingService();

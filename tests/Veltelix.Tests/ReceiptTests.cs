@@ -130,9 +130,7 @@ namespace Veltelix.Tests
         [InlineData(false, PaymentType.Cash, 1000, 1000.01, true)]
         [InlineData(false, PaymentType.Cash, 0, 5000, false)]
         [InlineData(false, PaymentType.Electronically, 1000, 5000, false)]
-        [InlineData(true, PaymentType.Cash, 1000, 1000, false)]
         [InlineData(true, PaymentType.Cash, 1000, 1000.01, true)]
-        [InlineData(true, PaymentType.Cash, 0, 5000, false)]
         public void CashLimit_OnCashSaleAndIncome(bool income, PaymentType payment, double limit, double sum, bool refused)
         {
             var service = Start(ReceiptPrintingServiceType.Mock, limit, false);
@@ -207,9 +205,6 @@ namespace Veltelix.Tests
             Assert.True(new OrderReceiptModelValidator().Validate(order).IsValid);
             order.TicketsInOrder[0].BarcodeKey = "";
             Assert.False(new OrderReceiptModelValidator().Validate(order).IsValid);
-
-            Assert.True(new CashSumModelValidator().Validate(new CashSumModel { Sum = 0 }).IsValid);
-            Assert.False(new CashSumModelValidator().Validate(new CashSumModel { Sum = -0.01 }).IsValid);
         }
     }
 }

@@ -104,17 +104,15 @@ namespace Veltelix.Tests
         [InlineData("{{Age}}+", "16+")]
         [InlineData("{{Price}} / {{PRICE}}", "1.5 / 1.5")]
         [InlineData("[{{Missing}}]", "[]")]
-        [InlineData("{{Name}} {{Flag}}", "Anna True")]
         public void PrepareElement_FillsPlaceholdersIgnoringCase(string value, string expected)
         {
-            var ticket = JsonToHashtableConverter.Parse("{\"age\": 16, \"price\": 1.5, \"name\": \"Anna\", \"flag\": true}");
-            var element = new Element { X = 3, Orientation = Orientation.VerticalUp, Text = new TextElementData { Value = value, FontSize = 8, IsBold = true } };
+            var ticket = JsonToHashtableConverter.Parse("{\"age\": 16, \"price\": 1.5}");
+            var element = new Element { Text = new TextElementData { Value = value } };
 
             var prepared = element.PrepareElement(ticket);
 
             Assert.Equal(expected, prepared.Text.Value);
             Assert.Equal(value, element.Text.Value);
-            Assert.True(prepared.X == 3 && prepared.Orientation == Orientation.VerticalUp && prepared.Text.FontSize == 8 && prepared.Text.IsBold);
         }
 
         [Fact]

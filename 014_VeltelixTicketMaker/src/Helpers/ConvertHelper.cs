@@ -26,6 +26,10 @@ namespace Veltelix.TicketMaker.Helpers
             {
                 return QRElementConverter.CreateElementFromVM((QRElementViewModel)vm);
             }
+            else if (vm is ImageElementViewModel)
+            {
+                return ImageElementConverter.CreateElementFromVM((ImageElementViewModel)vm);
+            }
             else
             {
                 // Any other view model type ends here, which aborts saving and drawing of the
@@ -36,7 +40,7 @@ namespace Veltelix.TicketMaker.Helpers
 
         public static BaseElementViewModel ConvertToVM(IAddSaveCommandHandler handler, Element e)
         {
-            // The kind is read from whichever payload is non-null, in the order text, barcode, QR;
+            // The kind is read from whichever payload is non-null, in the order text, barcode, QR, image;
             // an element carrying several payloads is loaded as the first one.
             if(e.Text != null)
             {
@@ -49,6 +53,10 @@ namespace Veltelix.TicketMaker.Helpers
             if(e.QR != null)
             {
                 return QRElementConverter.CreateVMFromElement(handler, e);
+            }
+            if(e.Image != null)
+            {
+                return ImageElementConverter.CreateVMFromElement(handler, e);
             }
             // An element with no payload at all stops loading of the whole file.
             throw new Exception("Invalid element type");
