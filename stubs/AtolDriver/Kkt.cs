@@ -38,7 +38,8 @@ namespace AtolKkt
         private readonly Dictionary<int, int> _deviceSettings = new Dictionary<int, int>();
         private readonly string _ribbonPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "atol-ribbon.txt");
         private bool _connected, _shiftOpen, _nonFiscal;
-        private int _shiftNumber, _documentNumber, _receiptNumber, _receipt, _ffdVersion = 2;
+        private const int FfdVersion = 2;
+        private int _shiftNumber, _documentNumber, _receiptNumber, _receipt;
         private DateTime _shiftOpened, _lastDocumentTime;
         private TimeSpan _clockOffset;
         private double _cash, _total, _paidCash, _paidOther;
@@ -50,10 +51,9 @@ namespace AtolKkt
         {
         }
 
-        private readonly Dictionary<string, string> _settings = new Dictionary<string, string>();
         public string ErrorDescription { get; private set; } = "Ошибок нет";
 
-        public void SetSetting(string name, string value) => _settings[name] = value;
+        public void SetSetting(string name, string value) { }
         public void SetParam(int id, object value) => _in[id] = value;
         public int GetParamInt(int id) => _out.TryGetValue(id, out var v) ? Convert.ToInt32(v) : 0;
         public double GetParamDouble(int id) => _out.TryGetValue(id, out var v) ? Convert.ToDouble(v) : 0;
@@ -222,11 +222,9 @@ namespace AtolKkt
                 case 0: // status
                     _out[Time] = Now;
                     _out[ReceiptType] = _receipt;
-                    _out[ShiftState] = _shiftOpen ? (expired ? 2 : 1) : 0;
-                    _out[ShiftNumber] = _shiftNumber;
                     _out[PaperPresent] = true;
                     _out[DocumentClosed] = _receipt == 0 && !_nonFiscal;
-                    _out[FnFfdVersion] = _ffdVersion;
+                    _out[FnFfdVersion] = FfdVersion;
                     break;
                 case 1: // cash in the drawer
                     _out[Sum] = _cash;

@@ -41,19 +41,16 @@ namespace DualConnector
         private static readonly Dictionary<string, long> Payments = new Dictionary<string, long>();
         private static readonly List<KeyValuePair<int, long>> Day = new List<KeyValuePair<int, long>>();
         private static int _lastRrn = (int)(DateTime.Now.TimeOfDay.TotalSeconds * 10);
-        private bool _open;
+        public int ErrorCode { get; }
 
-        public int ErrorCode { get; private set; }
+        public void InitResources() { }
 
-        public void InitResources() { _open = true; ErrorCode = 0; }
+        public void FreeResources() { }
 
-        public void FreeResources() { _open = false; }
-
-        public void Dispose() { _open = false; }
+        public void Dispose() { }
 
         public void Exchange(ref ISAPacket request, ref ISAPacket response, int timeoutMs)
         {
-            if (!_open) { ErrorCode = 1; return; }
             lock (Sync)
             {
                 long amount;

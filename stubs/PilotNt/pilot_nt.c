@@ -2,11 +2,11 @@
  * and for the two kernel32.dll calls the adapter makes (SetDllDirectory, GlobalFree); Mono maps
  * both DLL names to this library through Veltelix.SberbankPilotNtDriverAdapter.dll.config.
  * The pinpad counts as set up when the driver folder given to SetDllDirectory holds pinpad.conf
- * (lines "Balance=<kopecks>", "Spasibo=<bonus kopecks>"); otherwise every call
- * answers NOPINPAD (99). A purchase over Balance is refused with NO_MONEY (4451); one paid partly
- * by Spasibo bonuses answers SPASIBO (4353). A purchase waits suspended until commit or rollback,
- * a refund by RRN finds its purchase, and close_day reports (then clears) the day's operations
- * and totals, leaving out rolled-back purchases.
+ * (lines "Balance=<kopecks>", "Spasibo=<bonus kopecks>"); otherwise _TestPinpad and the card and
+ * day calls answer NOPINPAD (99). A purchase over Balance is refused with NO_MONEY (4451); one
+ * paid partly by Spasibo bonuses answers SPASIBO (4353). A purchase waits suspended until commit
+ * or rollback, a refund by RRN finds its purchase, and close_day reports (then clears) the day's
+ * operations and totals, leaving out rolled-back purchases.
  * Exports only what the adapter's called methods reach. Build: gcc -shared -fPIC -o libpilot_nt.so pilot_nt.c */
 #include <stdio.h>
 #include <stdlib.h>
@@ -38,7 +38,7 @@ static char folder[1024];
 static Trx day[1000];
 static int count, seq;
 
-static long conf(const char *key, char *text, size_t size)
+static long conf(const char *key)
 {
     char path[1100], line[256];
     long value = -1;
@@ -47,16 +47,12 @@ static long conf(const char *key, char *text, size_t size)
     if (!f) return -2;
     size_t n = strlen(key);
     while (fgets(line, sizeof line, f))
-        if (!strncmp(line, key, n) && line[n] == '=') {
-            line[strcspn(line, "\r\n")] = 0;
-            if (text) snprintf(text, size, "%s", line + n + 1);
-            value = atol(line + n + 1);
-        }
+        if (!strncmp(line, key, n) && line[n] == '=') value = atol(line + n + 1);
     fclose(f);
     return value;
 }
 
-static int pinpad(void) { return conf("", NULL, 0) != -2; }
+static int pinpad(void) { return conf("") != -2; }
 
 int SetDllDirectory(const char *path) { snprintf(folder, sizeof folder, "%s", path ? path : ""); return 1; }
 void *GlobalFree(void *mem) { free(mem); return NULL; }
@@ -84,7 +80,7 @@ int _card_authorize13(const char *track2, AUTHANSWER13 *a)
 {
     char body[256];
     int code = SUCCESS;
-    long balance = conf("Balance", NULL, 0), bonus = 0;
+    long balance = conf("Balance"), bonus = 0;
     if (balance == -2) return NOPINPAD;
     if (count == sizeof day / sizeof *day) return NOT_FOUND;
     Trx *t = &day[count];
@@ -95,7 +91,7 @@ int _card_authorize13(const char *track2, AUTHANSWER13 *a)
         p->state = REFUNDED;
         snprintf(t->rrn, sizeof t->rrn, "%s", a->RRN);
     } else {
-        if ((bonus = conf("Spasibo", NULL, 0)) > 0) code = SPASIBO; else bonus = 0;
+        if ((bonus = conf("Spasibo")) > 0) code = SPASIBO; else bonus = 0;
         if (bonus > a->ans.Amount) bonus = a->ans.Amount;
         if (balance >= 0 && a->ans.Amount - bonus > balance) return NO_MONEY;
         time_t now = time(NULL);

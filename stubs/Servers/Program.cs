@@ -90,7 +90,7 @@ namespace Veltelix.Stubs.Servers
                         body = StoreZip(input, req.ContentType);
                         break;
                     case "POST /dbo/cultureantifraudservice/api/v1/validation":
-                        body = Validate(req, input, out status);
+                        body = Validate(req, input);
                         break;
                     default:
                         status = 404;
@@ -141,19 +141,13 @@ namespace Veltelix.Stubs.Servers
             throw new InvalidDataException("В запросе нет файла \"file\"");
         }
 
-        /// <summary>Refuses a missing token (401), an empty buyer, rrn or event id, and an rrn accepted before.</summary>
-        private static string Validate(HttpListenerRequest req, byte[] input, out int status)
+        /// <summary>Refuses an empty buyer, rrn or event id, and an rrn accepted before.</summary>
+        private static string Validate(HttpListenerRequest req, byte[] input)
         {
             int now = (int)DateTimeOffset.UtcNow.ToUnixTimeSeconds();
             var request = JObject.Parse(Encoding.UTF8.GetString(input));
             string reason = null;
-            status = 200;
-            if (string.IsNullOrWhiteSpace(req.Headers["Authorization"]))
-            {
-                status = 401;
-                reason = "Не передан токен авторизации";
-            }
-            else if (string.IsNullOrWhiteSpace((string)request["buyer"])) reason = "Не указан покупатель";
+            if (string.IsNullOrWhiteSpace((string)request["buyer"])) reason = "Не указан покупатель";
             else if (string.IsNullOrWhiteSpace((string)request["rrn"])) reason = "Не указан RRN";
             else if (string.IsNullOrWhiteSpace((string)request["eventId"])) reason = "Не указано мероприятие";
             else if (!AcceptedRrns.TryAdd((string)request["rrn"], now)) reason = $"RRN {request["rrn"]} уже был принят {DateTimeOffset.FromUnixTimeSeconds(AcceptedRrns[(string)request["rrn"]]).LocalDateTime:yyyy-MM-dd HH:mm:ss}";

@@ -45,7 +45,7 @@ namespace Owin
         {
             var own = typeof(TypeScan).Assembly;
             return AppDomain.CurrentDomain.GetAssemblies()
-                .Where(a => a == own || a.GetReferencedAssemblies().Any(n => n.Name == own.GetName().Name))
+                .Where(a => a.GetReferencedAssemblies().Any(n => n.Name == own.GetName().Name))
                 .SelectMany(a => { try { return a.GetTypes(); } catch (ReflectionTypeLoadException e) { return e.Types.Where(t => t != null).ToArray(); } })
                 .Where(t => baseType.IsAssignableFrom(t) && !t.IsAbstract && !t.IsInterface);
         }

@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -29,8 +28,8 @@ namespace Veltelix.Tests
             // Mono's HttpListener takes the https port's certificate pair from ~/.config/.mono/httplistener.
             Directory.CreateDirectory(CertDir);
             var key = Path.Combine(CertDir, HttpsPort + ".pem");
-            Run("openssl", $"req -x509 -newkey rsa:2048 -nodes -days 1 -subj /CN=127.0.0.1 -keyout {key} -outform DER -out {CertPath(".cer")}");
-            Run("openssl", $"rsa -in {key} -outform PVK -pvk-none -out {CertPath(".pvk")}");
+            PrintingTests.Run("openssl", $"req -x509 -newkey rsa:2048 -nodes -days 1 -subj /CN=127.0.0.1 -keyout {key} -outform DER -out {CertPath(".cer")}");
+            PrintingTests.Run("openssl", $"rsa -in {key} -outform PVK -pvk-none -out {CertPath(".pvk")}");
             File.Delete(key);
             new Runner();
             _webApp = WebApp.Start<Startup>(new StartOptions { Urls = { $"http://127.0.0.1:{HttpPort}/", $"https://127.0.0.1:{HttpsPort}/" } });
@@ -38,22 +37,13 @@ namespace Veltelix.Tests
 
         private string CertPath(string extension) => Path.Combine(CertDir, HttpsPort + extension);
 
-        private static int FreePort()
+        internal static int FreePort()
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
             var port = ((IPEndPoint)listener.LocalEndpoint).Port;
             listener.Stop();
             return port;
-        }
-
-        private static void Run(string file, string arguments)
-        {
-            using (var process = Process.Start(new ProcessStartInfo(file, arguments) { UseShellExecute = false, RedirectStandardError = true }))
-            {
-                process.StandardError.ReadToEnd();
-                process.WaitForExit();
-            }
         }
 
         public HttpResponseMessage Send(string path, string body = null, string origin = null, bool https = false)
@@ -116,18 +106,6 @@ namespace Veltelix.Tests
         }
 
         [Fact]
-        public void Heartbeat_DeliversQueuedEventsOnce()
-        {
-            Heartbeat();
-            _agent.Send("/receiptService/setCashIncome", "{\"sum\":-5}");
-
-            var events = Heartbeat();
-            Assert.Equal("KktError", (string)events.Single()["type"]);
-            Assert.Equal(InvalidInput, (string)events.Single()["data"]["message"]);
-            Assert.Empty(Heartbeat());
-        }
-
-        [Fact]
         public void ReceiptRoutes_PrintOnTheMockPrinter()
         {
             Assert.Equal("Running", (string)_agent.Json("/receiptService/status")["result"]);
@@ -159,6 +137,7 @@ namespace Veltelix.Tests
             var events = Heartbeat();
             Assert.Equal("KktError", (string)events.Single()["type"]);
             Assert.Equal(InvalidInput, (string)events.Single()["data"]["message"]);
+            Assert.Empty(Heartbeat());
         }
 
         [Fact]

@@ -1,7 +1,5 @@
 using System;
-using System.IO;
 using System.Linq;
-using System.Text;
 using System.Text.RegularExpressions;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -19,7 +17,6 @@ namespace Veltelix.Tests
     public class HubTests
     {
         private readonly AgentFixture _agent;
-        private static readonly string Ribbon = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "mock-receipt-ribbon.txt");
 
         public HubTests(AgentFixture agent) { _agent = agent; }
 
@@ -28,21 +25,12 @@ namespace Veltelix.Tests
         private JToken Call(string token, string hub, string method, object argument) =>
             _agent.Json("/signalr/send?connectionToken=" + token, JsonConvert.SerializeObject(new { H = hub, M = method, A = new[] { argument }, I = "5" }));
 
-        // What the Mock printer appended to its ribbon while the action ran.
-        private static string Printed(Action action)
-        {
-            long from = File.Exists(Ribbon) ? new FileInfo(Ribbon).Length : 0;
-            action();
-            byte[] ribbon = File.ReadAllBytes(Ribbon);
-            return Encoding.UTF8.GetString(ribbon, (int)from, ribbon.Length - (int)from);
-        }
-
         [Fact]
         public void PaymentHub_PayRefundCloseShift_PrintSlipsOnTheMockPrinter()
         {
             var token = Connect();
             JToken pay = null, refund = null, close = null;
-            string slips = Printed(() =>
+            string slips = PaymentTerminalTests.Printed(() =>
             {
                 pay = Call(token, "PaymentTerminalHub", "Pay", new PayRequest { Amount = 150.50m, PaymentType = PaymentType.BookingCard });
                 refund = Call(token, "PaymentTerminalHub", "Refund", new RefundRequest { Amount = 150.50m, Rrn = (string)pay["R"]["Rrn"] });
@@ -52,7 +40,7 @@ namespace Veltelix.Tests
             Assert.Equal(150.5m, (decimal)pay["R"]["Amount"]);
             Assert.Equal((string)pay["R"]["Rrn"], (string)refund["R"]["Rrn"]);
             Assert.Equal(4, Regex.Matches(slips, "RRN: " + pay["R"]["Rrn"]).Count);
-            Assert.Contains("ИТОГИ ДНЯ", Printed(() => close = Call(token, "PaymentTerminalHub", "CloseShift", new CloseShiftRequest())));
+            Assert.Contains("ИТОГИ ДНЯ", PaymentTerminalTests.Printed(() => close = Call(token, "PaymentTerminalHub", "CloseShift", new CloseShiftRequest())));
             Assert.Null(close["E"]);
         }
 

@@ -18,7 +18,7 @@ namespace Veltelix.Tests
     {
         private class NoLogger : ILogger { public void Write(object message, IEnumerable<string> tags) { } }
 
-        private static readonly ILogger Log = new NoLogger();
+        internal static readonly ILogger Log = new NoLogger();
         private static readonly string Ribbon = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "mock-receipt-ribbon.txt");
 
         // As 002's Application does: the receipt service over the Mock printer, then the terminal service.
@@ -44,7 +44,7 @@ namespace Veltelix.Tests
         }
 
         // What the Mock printer appended to its ribbon while the action ran.
-        private static string Printed(Action action)
+        internal static string Printed(Action action)
         {
             long from = File.Exists(Ribbon) ? new FileInfo(Ribbon).Length : 0;
             action();

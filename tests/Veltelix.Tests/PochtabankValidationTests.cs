@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Net;
 using System.Net.Http;
-using System.Net.Sockets;
 using System.Text;
 using System.Threading.Tasks;
 using Veltelix.PochtabankValidationClient;
@@ -23,10 +22,7 @@ namespace Veltelix.Tests
 
             public OneRequestListener(int status, string answer)
             {
-                var probe = new TcpListener(IPAddress.Loopback, 0);
-                probe.Start();
-                BaseAddress = $"http://127.0.0.1:{((IPEndPoint)probe.LocalEndpoint).Port}/";
-                probe.Stop();
+                BaseAddress = $"http://127.0.0.1:{AgentFixture.FreePort()}/";
                 _listener.Prefixes.Add(BaseAddress);
                 _listener.Start();
                 Task.Run(async () =>

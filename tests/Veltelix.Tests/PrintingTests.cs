@@ -8,7 +8,6 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
-using System.Net.Sockets;
 using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Threading;
@@ -38,10 +37,7 @@ namespace Veltelix.Tests
 
         public BookingServerFixture()
         {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
+            var port = AgentFixture.FreePort();
             BaseUrl = "http://127.0.0.1:" + port;
             var main = Assembly.LoadFrom(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Veltelix.Stubs.Servers.exe")).EntryPoint;
             new Thread(() => main.Invoke(null, new object[] { new[] { port.ToString() } })) { IsBackground = true }.Start();
@@ -132,7 +128,7 @@ namespace Veltelix.Tests
             return codes;
         }
 
-        private static string Run(string file, string arguments)
+        internal static string Run(string file, string arguments)
         {
             using (var process = Process.Start(new ProcessStartInfo(file, arguments) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true }))
             {

@@ -8,15 +8,12 @@ using Veltelix.Booking.ReceiptPrintingService;
 using Veltelix.Booking.ReceiptPrintingService.Enums;
 using Veltelix.Booking.ReceiptPrintingService.Models;
 using Veltelix.Booking.ReceiptPrintingService.Validators;
-using Veltelix.Logger;
 using Xunit;
 
 namespace Veltelix.Tests
 {
     public class ReceiptTests
     {
-        private class NoLogger : ILogger { public void Write(object message, IEnumerable<string> tags) { } }
-
         private readonly List<string> _errors = new List<string>();
 
         static ReceiptTests()
@@ -31,7 +28,7 @@ namespace Veltelix.Tests
         private IReceiptPrintingService Start(ReceiptPrintingServiceType type, double cashLimit = 0, bool tickets = true)
         {
             var service = ReceiptPrintingServiceFactory.CreateReceiptPrintingService(type,
-                new ReceiptPrintingParameters { ReceiptPrinterComPort = "COM3" }, new NoLogger());
+                new ReceiptPrintingParameters { ReceiptPrinterComPort = "COM3" }, PaymentTerminalTests.Log);
             service.ReceiptServiceError += (s, e) => _errors.Add(e.Message);
             service.SetUpReceiptPrintingParameters(new PrintingParameters { PrintTickets = tickets, PrintBarcodeOnTicket = true, QrCodeScale = 3, ReceiptItemType = "Service" });
             service.StartService();

@@ -40,13 +40,10 @@ namespace Veltelix.TicketMaker.ViewModel
 
         public ICommand RemoveCommand { get; set; }
 
-        public ICommand CaptureCursorCommand { get; set; }
-
         public BarcodeElementViewModel(IAddSaveCommandHandler addSaveCommandHandler)
         {
             SaveCommand = addSaveCommandHandler.SaveCommand;
             RemoveCommand = addSaveCommandHandler.RemoveCommand;
-            CaptureCursorCommand = addSaveCommandHandler.CaptureCursorCommand;
         }
     }
 }

@@ -1,9 +1,8 @@
-using System.Windows.Input;
-
 namespace Veltelix.TicketMaker.ViewModel
 {
     /// <summary>
-    /// View model for an image element: the picture's Uri and its size on the ticket.
+    /// View model for an image element: the picture's Uri and its size on the ticket. No editing
+    /// form shows an image element, so it takes no commands from the handler.
     /// </summary>
     public class ImageElementViewModel : BaseElementViewModel
     {
@@ -50,17 +49,8 @@ namespace Veltelix.TicketMaker.ViewModel
             }
         }
 
-        public ICommand SaveCommand { get; set; }
-
-        public ICommand RemoveCommand { get; set; }
-
-        public ICommand CaptureCursorCommand { get; set; }
-
         public ImageElementViewModel(IAddSaveCommandHandler addSaveCommandHandler)
         {
-            SaveCommand = addSaveCommandHandler.SaveCommand;
-            RemoveCommand = addSaveCommandHandler.RemoveCommand;
-            CaptureCursorCommand = addSaveCommandHandler.CaptureCursorCommand;
         }
     }
 }
