@@ -1,11 +1,14 @@
 // Stand-in for the SignalR 2 server (Microsoft.AspNet.SignalR): Hub with Clients.All, HubException, GlobalHost,
-// HubConfiguration and the /signalr path that MapSignalR adds, over a long-polling style exchange:
-//   GET  /signalr/negotiate                 -> {ConnectionId, ConnectionToken}, a new connected client
+// HubConfiguration and the /signalr path that MapSignalR adds, over the long polling transport of a SignalR 2 client:
+//   GET  /signalr/negotiate                 -> {ConnectionId, ConnectionToken, ProtocolVersion: the clientProtocol
+//                                              asked for, TryWebSockets: false, timeouts}, a new connected client
+//   GET  /signalr/connect?connectionToken=T -> {C, S: 1, M: []}, the client's transport is set up; C is the number of
+//                                              messages broadcast so far, the cursor that the client then polls with
 //   POST /signalr/send?connectionToken=T    body {H: hub, M: method, A: [args], I: id} (JSON, or form field data=)
 //                                           -> {I, R: result} or {I, E: error}; a new hub instance runs the method
-//   GET  /signalr/poll?connectionToken=T    -> {M: [{H, M, A}, ...]}, what Clients.All sent to this client; with
+//   GET  /signalr/poll?connectionToken=T    -> {C, M: [{H, M, A}, ...]}, what Clients.All sent to this client; with
 //                                              none queued it waits up to GlobalHost.Configuration.KeepAlive
-//   (/signalr/connect polls too, /signalr/start answers {Response: "started"}, /signalr/abort drops the client)
+//   (/signalr/start answers {Response: "started"}, /signalr/abort drops the client and ends its waiting poll)
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -51,10 +54,15 @@ namespace Microsoft.AspNet.SignalR
         private static readonly JsonSerializerSettings Settings = new JsonSerializerSettings { NullValueHandling = NullValueHandling.Ignore };
         private readonly ConcurrentDictionary<string, BlockingCollection<object>> _connections = new ConcurrentDictionary<string, BlockingCollection<object>>();
         private readonly Type[] _hubs = global::Owin.TypeScan.Find(typeof(Hub)).ToArray();
+        private long _broadcasts;
 
         internal void Broadcast(object message)
         {
-            foreach (var queue in _connections.Values) queue.Add(message);
+            lock (_connections)
+            {
+                _broadcasts++;
+                foreach (var queue in _connections.Values) queue.Add(message);
+            }
         }
 
         internal Response Handle(string path, NameValueCollection query, string body)
@@ -65,19 +73,27 @@ namespace Microsoft.AspNet.SignalR
                 case "negotiate":
                     var id = Guid.NewGuid().ToString();
                     _connections[id] = new BlockingCollection<object>();
-                    return Json(new { ConnectionId = id, ConnectionToken = id });
+                    return Json(new
+                    {
+                        Url = "/signalr", ConnectionId = id, ConnectionToken = id, ProtocolVersion = query["clientProtocol"], TryWebSockets = false,
+                        DisconnectTimeout = 30, ConnectionTimeout = 110, TransportConnectTimeout = 5, LongPollDelay = 0
+                    });
                 case "start":
                     return Json(new { Response = "started" });
                 case "abort":
-                    _connections.TryRemove(token, out _);
+                    // A poll still waiting for this client returns at once.
+                    lock (_connections)
+                        if (_connections.TryRemove(token, out var aborted)) aborted.CompleteAdding();
                     return Json(new { });
                 case "connect":
+                    _connections.GetOrAdd(token, _ => new BlockingCollection<object>());
+                    return Json(new { C = _broadcasts.ToString(), S = 1, M = new object[0] });
                 case "poll":
                     var queue = _connections.GetOrAdd(token, _ => new BlockingCollection<object>());
                     var messages = new List<object>();
                     if (queue.TryTake(out var first, GlobalHost.Configuration.KeepAlive ?? TimeSpan.Zero)) messages.Add(first);
                     while (queue.TryTake(out var next)) messages.Add(next);
-                    return Json(new { M = messages });
+                    return Json(new { C = _broadcasts.ToString(), M = messages });
                 case "send":
                     return Json(Invoke(JObject.Parse(body.StartsWith("data=") ? Uri.UnescapeDataString(body.Substring(5).Replace('+', ' ')) : body)));
             }

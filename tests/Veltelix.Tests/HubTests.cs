@@ -1,7 +1,10 @@
 using System;
+using System.Collections.Concurrent;
 using System.Linq;
 using System.Text.RegularExpressions;
 using Newtonsoft.Json;
+using Microsoft.AspNet.SignalR.Client;
+using Microsoft.AspNet.SignalR.Client.Transports;
 using Newtonsoft.Json.Linq;
 using Veltelix.Booking.PaymentTerminal.Enums;
 using Veltelix.Booking.PaymentTerminal.Models;
@@ -53,18 +56,23 @@ namespace Veltelix.Tests
             Assert.Null(answer["R"]);
         }
 
+        // Through a SignalR 2 client, as a page connects: negotiate, connect and start over long polling, then the hub call.
         [Fact]
         public void MessageHub_SendMessage_ReachesEveryPollingClient()
         {
-            string sender = Connect(), other = Connect();
+            var received = new BlockingCollection<string>();
+            var connections = new[] { new HubConnection($"http://127.0.0.1:{_agent.HttpPort}/"), new HubConnection($"http://127.0.0.1:{_agent.HttpPort}/") };
+            var proxies = connections.Select(connection => connection.CreateHubProxy("MessageRecievingHub")).ToArray();
+            foreach (var proxy in proxies) proxy.On<string, string>("broadCastToClients", (label, message) => received.Add(label + ": " + message));
+            foreach (var connection in connections) connection.Start(new LongPollingTransport()).Wait();
 
-            Assert.Null(Call(sender, "MessageRecievingHub", "SendMessage", "Касса 2: смена открыта")["E"]);
+            proxies[0].Invoke("SendMessage", "Касса 2: смена открыта").Wait();
 
-            foreach (var token in new[] { sender, other })
+            foreach (var connection in connections)
             {
-                var message = _agent.Json("/signalr/poll?connectionToken=" + token)["M"].Single();
-                Assert.Equal("broadCastToClients", (string)message["M"]);
-                Assert.Equal(new[] { "broadcast", "Касса 2: смена открыта" }, message["A"].Values<string>());
+                Assert.True(received.TryTake(out var message, TimeSpan.FromSeconds(10)));
+                Assert.Equal("broadcast: Касса 2: смена открыта", message);
+                connection.Dispose();
             }
         }
     }
