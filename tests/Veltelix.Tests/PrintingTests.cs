@@ -22,7 +22,6 @@ using Veltelix.TicketGenerator;
 using Veltelix.TicketGenerator.Barcodes;
 using Veltelix.TicketGenerator.Config;
 using Xunit;
-using ZXing;
 
 namespace Veltelix.Tests
 {
@@ -110,7 +109,7 @@ namespace Veltelix.Tests
 
         private int Unprinted() => (int)_agent.Json("/getUnprintedTicketCount")["result"];
 
-        // The codes on the pages of the PDFs that cups-pdf wrote since `since`, read back with pdftoppm and ZXing (the
+        // The codes on the pages of the PDFs that cups-pdf wrote since `since`, read back with pdftoppm and zbarimg (the
         // renderer draws text as paths, so pdftotext finds none).
         private static HashSet<string> PdfCodes(DateTime since)
         {
@@ -119,11 +118,9 @@ namespace Veltelix.Tests
             var pages = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N")));
             foreach (var pdf in Directory.Exists(dir) ? new DirectoryInfo(dir).GetFiles("*.pdf").Where(f => f.LastWriteTime >= since) : new FileInfo[0])
                 Run("pdftoppm", $"-r 150 -png \"{pdf.FullName}\" {pages.FullName}/{pdf.Name}");
-            var reader = new BarcodeReader { Options = { PossibleFormats = new[] { BarcodeFormat.CODE_128, BarcodeFormat.QR_CODE }, TryHarder = true } };
+            // zbarimg prints one code a line; its stderr lines (no D-Bus) only add codes the assertion never asks for.
             foreach (var png in pages.GetFiles("*.png"))
-                using (var bitmap = new Bitmap(png.FullName))
-                    foreach (var result in reader.DecodeMultiple(bitmap) ?? new Result[0])
-                        codes.Add(result.Text);
+                codes.UnionWith(Run("zbarimg", $"-q --raw \"{png.FullName}\"").Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries));
             pages.Delete(true);
             return codes;
         }
