@@ -177,9 +177,9 @@ namespace Veltelix.Booking.AtolPrintingService
 
             try
             {
+                _atolDriver.OpenShift();
                 _shiftOpeningTime = DateTime.Now;
                 _shiftIsOpened = true;
-                _atolDriver.OpenShift();
             }
             catch (Exception ex)
             {
@@ -202,8 +202,8 @@ namespace Veltelix.Booking.AtolPrintingService
                 // the requested value changes.
                 if (_performEncashmentParameter == null || _performEncashmentParameter != model.PerformEncashment)
                 {
-                    _performEncashmentParameter = model.PerformEncashment;
                     SetEncashmentParameter(model.PerformEncashment);
+                    _performEncashmentParameter = model.PerformEncashment;
                 }
 
                 _atolDriver.CloseShift();
@@ -376,6 +376,10 @@ namespace Veltelix.Booking.AtolPrintingService
             {
                 OnAtolError(new AtolErrorEventArgs { Message = $"Не удалось напечатать билеты: {ex.Message}" });
                 _logger.Write(new { description = "Can't print order receipt", message = LoggerHelper.UnwindEx(ex), stackTrace = ex.StackTrace }, new[] { "warning", "atol-error" });
+
+                // Ends the nonfiscal document left open on the device so the next operation can
+                // start a new document.
+                _atolDriver.EndNonfiscalDocument();
                 throw;
             }
         }
@@ -567,7 +571,7 @@ namespace Veltelix.Booking.AtolPrintingService
             if(shiftState.ShiftState == ShiftState.Open || shiftState.ShiftState == ShiftState.Expired)
             {
                 _shiftIsOpened = true;
-                _shiftOpeningTime = shiftState.ShiftOpeningTime - TimeSpan.FromHours(24);
+                _shiftOpeningTime = shiftState.ShiftOpeningTime;
             }
 
             _cashAmount = _atolDriver.GetCashSumInCashDrawer();

@@ -92,6 +92,7 @@ namespace Veltelix.Booking.AgentService
                 catch (Exception ex)
                 {
                     Application.Instance.Logger.WriteException("Can't set BSO config.", ex);
+                    return HttpStatusCode.InternalServerError;
                 }
                 return HttpStatusCode.NoContent;
             };
@@ -121,6 +122,7 @@ namespace Veltelix.Booking.AgentService
                 catch (Exception ex)
                 {
                     Application.Instance.Logger.WriteException("Can't change printer.", ex);
+                    return HttpStatusCode.InternalServerError;
                 }
                 return HttpStatusCode.NoContent;
             };
@@ -135,6 +137,7 @@ namespace Veltelix.Booking.AgentService
                 catch (Exception ex)
                 {
                     Application.Instance.Logger.WriteException("Can't set token.", ex);
+                    return HttpStatusCode.InternalServerError;
                 }
                 return HttpStatusCode.NoContent;
             };
@@ -166,6 +169,7 @@ namespace Veltelix.Booking.AgentService
                 catch (Exception ex)
                 {
                     Application.Instance.Logger.WriteException("Can't start service.", ex);
+                    return HttpStatusCode.InternalServerError;
                 }
                 return HttpStatusCode.NoContent;
             };
@@ -180,6 +184,7 @@ namespace Veltelix.Booking.AgentService
                 catch (Exception ex)
                 {
                     Application.Instance.Logger.WriteException("Can't login operator.", ex);
+                    return HttpStatusCode.InternalServerError;
                 }
                 return HttpStatusCode.NoContent;
             };
@@ -193,6 +198,7 @@ namespace Veltelix.Booking.AgentService
                 catch (Exception ex)
                 {
                     Application.Instance.Logger.WriteException("Can't open shift.", ex);
+                    return HttpStatusCode.InternalServerError;
                 }
                 return HttpStatusCode.NoContent;
             };
@@ -207,6 +213,7 @@ namespace Veltelix.Booking.AgentService
                 catch (Exception ex)
                 {
                     Application.Instance.Logger.WriteException("Can't close shift.", ex);
+                    return HttpStatusCode.InternalServerError;
                 }
                 return HttpStatusCode.NoContent;
             };
@@ -221,6 +228,7 @@ namespace Veltelix.Booking.AgentService
                 catch (Exception ex)
                 {
                     Application.Instance.Logger.WriteException("Can't print receipt.", ex);
+                    return HttpStatusCode.InternalServerError;
                 }
                 return HttpStatusCode.NoContent;
             };
@@ -235,6 +243,7 @@ namespace Veltelix.Booking.AgentService
                 catch (Exception ex)
                 {
                     Application.Instance.Logger.WriteException("Can't return receipt.", ex);
+                    return HttpStatusCode.InternalServerError;
                 }
                 return HttpStatusCode.NoContent;
             };
@@ -255,6 +264,7 @@ namespace Veltelix.Booking.AgentService
                 catch (Exception ex)
                 {
                     Application.Instance.Logger.WriteException("Can't set cash income.", ex);
+                    return HttpStatusCode.InternalServerError;
                 }
                 return HttpStatusCode.NoContent;
             };
@@ -269,6 +279,7 @@ namespace Veltelix.Booking.AgentService
                 catch (Exception ex)
                 {
                     Application.Instance.Logger.WriteException("Can't set cash outcome.", ex);
+                    return HttpStatusCode.InternalServerError;
                 }
                 return HttpStatusCode.NoContent;
             };
@@ -283,6 +294,7 @@ namespace Veltelix.Booking.AgentService
                 catch (Exception ex)
                 {
                     Application.Instance.Logger.WriteException("Can't print last receipt.", ex);
+                    return HttpStatusCode.InternalServerError;
                 }
                 return HttpStatusCode.NoContent;
             };
@@ -297,6 +309,7 @@ namespace Veltelix.Booking.AgentService
                 catch (Exception ex)
                 {
                     Application.Instance.Logger.WriteException("Can't print correction receipt.", ex);
+                    return HttpStatusCode.InternalServerError;
                 }
                 return HttpStatusCode.NoContent;
             };

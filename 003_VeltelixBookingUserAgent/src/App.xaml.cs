@@ -95,8 +95,8 @@ namespace Veltelix.Booking.UserAgent
 
         protected override void OnExit(ExitEventArgs e)
         {
-            // If startup threw before the agent was created, _agent is null at this point.
-            _agent.Stop();
+            // If startup threw before the agent was created, _agent is null and there is nothing to stop.
+            _agent?.Stop();
             _trayIcon.Dispose();
             base.OnExit(e);
         }

@@ -47,9 +47,11 @@ namespace Veltelix.Booking.UserAgent
                         catch (Exception ex)
                         {
                             // A hidden window is shown first so the message box has a window to
-                            // attach to while the app has no visible one.
-                            new Window { Visibility = Visibility.Hidden }.Show();
+                            // attach to while the app has no visible one, and closed after it.
+                            var hiddenWindow = new Window { Visibility = Visibility.Hidden };
+                            hiddenWindow.Show();
                             MessageBox.Show(ex.Message, "Ошибка при запуске браузера", MessageBoxButton.OK, MessageBoxImage.Error);
+                            hiddenWindow.Close();
                             throw;
                         }
                     }

@@ -169,13 +169,13 @@ namespace Veltelix.Booking.Core
                 return;
             }
 
+            var ticketsPrinted = 0;
             try
             {
                 _currentPrintingPage++;
                 // Read on every page, so changing the argument takes effect without recreating the
                 // service.
                 var ticketsPerPage = ArgumentsInstanceManager.Instance.GetValue<int?>("tickets-per-page", val => int.Parse(val)) ?? 1;
-                var ticketsPrinted = 0;
 
                 //мм, полученные из api принтера
                 float printableWidth = UnitConverter.InchsToMillimeters(_doc.DefaultPageSettings.PrintableArea.X / 100);
@@ -204,7 +204,7 @@ namespace Veltelix.Booking.Core
                 // Leaves the loop once the queue empties or the page is full. A head ticket
                 // without a printer is polled every 100 ms, which blocks the print thread until it
                 // arrives.
-                while (_ticketRenderingQueue.Count > 0 && ticketsPrinted < ticketsPerPage)
+                while (_ticketRenderingQueue.Count > 0 && ticketsPrinted < ticketsPerPage && !CheckPrintingStoppingCriteria())
                 {
                     ticketPrinter = GetTicketToRender();
                     if (ticketPrinter == null)
@@ -213,20 +213,8 @@ namespace Veltelix.Booking.Core
                         continue;
                     }
 
-                    _logger.WriteMessage("printing document: drawing image");
-                    RaiseOnStateChanged("отправка билета на печать", ticketPrinter.PrintingTicketInfo);
-                    ticketPrinter.Render(new TicketPrintingContext()
-                    {
-                        Graphics = e.Graphics,
-                        Index = ticketsPrinted,
-                        X = actualX,
-                        Y = actualY,
-                        IntervalBetweenTickets = intervalBetweenTicketsPixels
-                    });
-                    _logger.WriteMessage("printing document: complete drawing");
-
-                    // The blank is requested after drawing, so a failure here cancels the job with
-                    // that ticket already drawn on the page.
+                    // The blank is requested before drawing, so a ticket whose blank fails is never
+                    // drawn on the page.
                     if (UseBookignShift)
                     {
                         VeltelixBso veltelixBso;
@@ -254,6 +242,18 @@ namespace Veltelix.Booking.Core
                         ticketPrinter.PrintingTicketInfo.Ticket.UserOrderLastPrintTime = veltelixBso.CreationDate;
                     }
 
+                    _logger.WriteMessage("printing document: drawing image");
+                    RaiseOnStateChanged("отправка билета на печать", ticketPrinter.PrintingTicketInfo);
+                    ticketPrinter.Render(new TicketPrintingContext()
+                    {
+                        Graphics = e.Graphics,
+                        Index = ticketsPrinted,
+                        X = actualX,
+                        Y = actualY,
+                        IntervalBetweenTickets = intervalBetweenTicketsPixels
+                    });
+                    _logger.WriteMessage("printing document: complete drawing");
+
                     RaiseOnComplete(ticketPrinter.PrintingTicketInfo);
                     ticketsPrinted++;
                 }
@@ -278,9 +278,10 @@ namespace Veltelix.Booking.Core
             }
             catch (VeltelixException ex)
             {
-                // Cancel aborts the whole job. VeltelixException carries a message meant for the
-                // user, while other errors are shown as a generic text.
-                e.Cancel = true;
+                // Cancel aborts the whole job, unless the page already holds tickets that got their
+                // blanks: that page is printed and ends the job. VeltelixException carries a message
+                // meant for the user, while other errors are shown as a generic text.
+                e.Cancel = ticketsPrinted == 0;
                 _logger.WriteException("printing document: error", ex);
                 RaiseOnError(ex.Message);
             }

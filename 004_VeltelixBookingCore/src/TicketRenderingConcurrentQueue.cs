@@ -54,12 +54,12 @@ namespace Veltelix.Booking.Core
         /// </summary>
         public int Count => _queue.Count;
 
-        /// <summary>
-        /// Unlike the other methods, this does not take the lock.
-        /// </summary>
         public bool RemoveItem(PrintingTicketInfo item)
         {
-            return _queue.Remove(item);
+            lock (_synch)
+            {
+                return _queue.Remove(item);
+            }
         }
     }
 }

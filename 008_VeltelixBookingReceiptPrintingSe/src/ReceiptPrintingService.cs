@@ -11,7 +11,7 @@ namespace Veltelix.Booking.ReceiptPrintingService
 
     /// <summary>
     /// Keeps shift, operator and cash-drawer state in memory alongside the printer; the state
-    /// changes only after a printer call succeeds, except shift opening.
+    /// changes only after a printer call succeeds.
     /// </summary>
     public class ReceiptPrintingService : IReceiptPrintingService
     {
@@ -128,11 +128,10 @@ namespace Veltelix.Booking.ReceiptPrintingService
                 // Logs the operator in again before each fiscal operation, using the values saved
                 // by OperatorLogin (null if it was never called).
                 _receiptPrinter.OperatorLogin(_operatorName, _operatorInn);
-                // The shift is marked open before the device call; if OpenShift throws, the flag
-                // stays true until a restart reads the real state.
+                // The shift is marked open only after the device has opened it.
+                _receiptPrinter.OpenShift();
                 _shiftOpeningTime = DateTime.Now;
                 _shiftIsOpened = true;
-                _receiptPrinter.OpenShift();
             }
             catch (Exception e)
             {
@@ -162,8 +161,8 @@ namespace Veltelix.Booking.ReceiptPrintingService
                 // value sent; the first close always sends it.
                 if (!_performEncashmentParameter.HasValue || _performEncashmentParameter.Value != model.PerformEncashment)
                 {
+                    _receiptPrinter.SetEncashmentParameter(model.PerformEncashment);
                     _performEncashmentParameter = model.PerformEncashment;
-                    _receiptPrinter.SetEncashmentParameter(_performEncashmentParameter.Value);
                 }
 
                 _receiptPrinter.CloseShift();
@@ -314,6 +313,8 @@ namespace Veltelix.Booking.ReceiptPrintingService
             catch (Exception e)
             {
                 OnException("Не удалось напечатать билеты", e);
+                // Ends the non-fiscal document left open, so later receipts can start.
+                _receiptPrinter.EndNonFiscalDocument();
                 throw;
             }
         }

@@ -14,8 +14,12 @@ namespace Veltelix.PochtabankValidationClient
         public IPochtabankValidationApiClient GetClient(string baseAddress, string authToken)
         {
             var key = $"{baseAddress}:{authToken}";
-            // Under a race GetOrAdd may run the factory twice; only the stored client is returned.
-            return _clients.GetOrAdd(key, _ => new PochtabankValidationApiClient(baseAddress, authToken));
+            // Under a race GetOrAdd may run the factory twice; only the stored client is returned,
+            // and a client this call created but did not store is disposed.
+            PochtabankValidationApiClient created = null;
+            var client = _clients.GetOrAdd(key, _ => created = new PochtabankValidationApiClient(baseAddress, authToken));
+            if (created != null && created != client) created.Dispose();
+            return client;
         }
 
         public void Dispose()

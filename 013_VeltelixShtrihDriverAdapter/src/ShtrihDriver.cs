@@ -130,6 +130,7 @@ namespace Veltelix.ShtrihDriverAdapter
                 Driver.StringForPrinting = SubString(ticket.Title, 0, ProductNameMaxLength);
                 Driver.PaymentItemSign = (int)ticket.ItemType;
                 Driver.Sale();
+                CheckDevice();
             }
             // After CheckSubTotal, Summ1 holds the receipt total, which the switch below uses as
             // the payment amount.
@@ -165,6 +166,7 @@ namespace Veltelix.ShtrihDriverAdapter
                 Driver.Price = position;
                 Driver.StringForPrinting = SubString(ticket.Title, 0, ProductNameMaxLength);
                 Driver.ReturnSale();
+                CheckDevice();
             }
             Driver.CheckSubTotal();
             switch (receipt.TypeClose)
@@ -208,6 +210,7 @@ namespace Veltelix.ShtrihDriverAdapter
             {
                 case TypeClose.Cash:
                     Driver.Summ1 = correctionInfo.Price;
+                    Driver.Summ2 = decimal.Zero;
                     break;
                 case TypeClose.Card:
                     Driver.Summ2 = correctionInfo.Price;
@@ -226,6 +229,7 @@ namespace Veltelix.ShtrihDriverAdapter
             Driver.Summ12 = decimal.Zero;
             Driver.TaxType = 1;
             Driver.FNBuildCorrectionReceipt2();
+            CheckDevice();
         }
 
         public void PrintOrderInfo(OrderInfo info)

@@ -48,7 +48,7 @@ namespace Veltelix.TicketMaker
             }
             catch (Exception e)
             {
-                Debugger.Break();
+                if (Debugger.IsAttached) Debugger.Break();
             }
 
             // Events are fetched in pages of 100, each next offset being the number already
@@ -58,14 +58,14 @@ namespace Veltelix.TicketMaker
             var allEvents = new List<VeltelixEvent>();
             var pack = veltelixClient.GetEvents(100, 0);
 
-            allEvents.AddRange(pack.Items);
+            allEvents.AddRange(pack.Items ?? new List<VeltelixEvent>());
 
             // Paging stops on an empty or null page, or once the collected count exceeds the
             // reported total.
             while (pack.Items != null && pack.Items.Any() && (allEvents.Count <= pack.TotalCount))
             {
                 pack = veltelixClient.GetEvents(100, allEvents.Count);
-                allEvents.AddRange(pack.Items);
+                allEvents.AddRange(pack.Items ?? new List<VeltelixEvent>());
             }
 
             // A failed cache write still returns the downloaded list; the next call simply
@@ -81,7 +81,7 @@ namespace Veltelix.TicketMaker
             }
             catch (Exception e)
             {
-                Debugger.Break();
+                if (Debugger.IsAttached) Debugger.Break();
             }
 
             return allEvents;

@@ -82,6 +82,8 @@ namespace Veltelix.Stubs.Servers
                     case "POST /web-api/booking/bso":
                         // The agent sends {id: N} with the key unquoted; Json.NET reads that.
                         int ticketId = (int)JObject.Parse(Encoding.UTF8.GetString(input))["id"];
+                        // Ticket ids start at 1; any other id names no ticket, and the error answers 500 with its message.
+                        if (ticketId < 1) throw new ArgumentException($"Билет {ticketId} не найден");
                         int blank = Interlocked.Increment(ref _lastBlank);
                         Console.WriteLine($"  blank {blank} for ticket {ticketId}");
                         body = JsonConvert.SerializeObject(new { id = blank, number = blank, series = "АА", creationDate = DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ss") });

@@ -140,6 +140,25 @@ namespace Veltelix.Tests
             Assert.Empty(Heartbeat());
         }
 
+        private const string CashOrder = "{\"eventTitle\":\"Щелкунчик\",\"eventDate\":\"2026-12-20 19:00\",\"paymentSum\":1500,\"paymentType\":\"Cash\"," +
+            "\"ticketsInOrder\":[{\"ticketType\":\"Партер\",\"price\":1500,\"barcodeKey\":\"4600002\",\"qrCodeKey\":\"Q-4600002\"}]}";
+
+        // The Mock drawer holds no cash, so with a limit of 1000 a cash sale, refund or deposit of 1500 is refused.
+        [Theory]
+        [InlineData("operatorLogin", "{")]
+        [InlineData("closeShift", "{")]
+        [InlineData("printSellReceipt", CashOrder)]
+        [InlineData("printReturnReceipt", CashOrder)]
+        [InlineData("setCashIncome", "{\"sum\":1500}")]
+        public void FailedReceiptOperation_AnswersServerError(string route, string body)
+        {
+            _agent.Send("/receiptService/operatorLogin", "{\"operatorName\":\"Иванова\",\"operatorInn\":\"7700000000\",\"cashLimit\":1000}");
+            _agent.Send("/receiptService/openShift", "");
+
+            Assert.Equal(HttpStatusCode.InternalServerError, _agent.Send("/receiptService/" + route, body).StatusCode);
+            Heartbeat();
+        }
+
         [Fact]
         public void ReceiptHub_ChangeSessionInfo_ReachesPollingClients()
         {

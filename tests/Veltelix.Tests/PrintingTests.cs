@@ -9,6 +9,7 @@ using System.Net;
 using System.Net.Http;
 using System.Reflection;
 using System.Runtime.CompilerServices;
+using System.Text;
 using System.Threading;
 using Newtonsoft.Json.Linq;
 using Veltelix.Booking.AgentService;
@@ -85,15 +86,16 @@ namespace Veltelix.Tests
             return Enumerable.Range(1, count).Select(i => $"{run}{i}").ToArray();
         }
 
-        private void Print(params string[] numbers)
+        private static JArray Tickets(string[] numbers) => new JArray(numbers.Select((number, i) => new JObject
         {
-            var tickets = new JArray(numbers.Select((number, i) => new JObject
-            {
-                ["ticket"] = new JObject { ["EventTitle"] = "Щелкунчик", ["Number"] = number, ["SeatInfo"] = $"Ряд 3 место {i + 1}", ["Barcode"] = number, ["QR"] = "Q" + number },
-                ["printingConfiguration"] = Layout, ["orderNumber"] = i, ["id"] = 100 + i
-            }));
+            ["ticket"] = new JObject { ["EventTitle"] = "Щелкунчик", ["Number"] = number, ["SeatInfo"] = $"Ряд 3 место {i + 1}", ["Barcode"] = number, ["QR"] = "Q" + number },
+            ["printingConfiguration"] = Layout, ["orderNumber"] = i, ["id"] = 100 + i
+        }));
+
+        private void Print(params string[] numbers) => Print(Tickets(numbers));
+
+        private void Print(JArray tickets) =>
             Assert.Equal(HttpStatusCode.NoContent, _agent.Send("/printTickets", new JObject { ["tickets"] = tickets }.ToString()).StatusCode);
-        }
 
         private List<JToken> WaitFor(Func<List<JToken>, bool> done)
         {
@@ -202,6 +204,65 @@ namespace Veltelix.Tests
                 _agent.Send("/useBookingShift", "{\"useBookingShift\":false}");
                 _agent.Send("/cancelPrinting", "");
                 _agent.Send("/setConfig", "{}");
+            }
+        }
+
+        [Fact]
+        public void ShiftMode_BlankFailsForALaterTicketOnThePage_PrintsTheEarlierOne()
+        {
+            var since = DateTime.Now.AddSeconds(-1);
+            var numbers = Numbers(2);
+            var tickets = Tickets(numbers);
+            ((JObject)tickets[1]).Remove("id"); // a ticket with no id names no ticket on the server, so it gets no blank
+            _agent.Send("/setToken", new JObject { ["token"] = _server.Login() }.ToString());
+            _agent.Send("/useBookingShift", "{\"useBookingShift\":true}");
+            try
+            {
+                Print(tickets);
+
+                var events = WaitFor(e => OfType(e, "PrintError").Any());
+                Assert.Equal(numbers[0], (string)OfType(events, "PrintComplete").Single()["data"]["ticket"]["number"]);
+                var codes = new HashSet<string>();
+                for (var watch = Stopwatch.StartNew(); !codes.Contains(numbers[0]) && watch.Elapsed.TotalSeconds < 30; Thread.Sleep(500))
+                    codes = PdfCodes(since);
+                Assert.Contains(numbers[0], codes);
+                Assert.DoesNotContain(numbers[1], codes);
+            }
+            finally
+            {
+                _agent.Send("/useBookingShift", "{\"useBookingShift\":false}");
+            }
+        }
+
+        [Fact]
+        public void BsoClient_ErrorStatusWithJsonBody_GivesNoBlank()
+        {
+            var listener = new HttpListener();
+            var port = AgentFixture.FreePort();
+            listener.Prefixes.Add($"http://127.0.0.1:{port}/");
+            listener.Start();
+            listener.BeginGetContext(result =>
+            {
+                var context = listener.EndGetContext(result);
+                var body = Encoding.UTF8.GetBytes("{\"message\":\"Нет доступа к бланкам\"}");
+                context.Response.StatusCode = 403;
+                context.Response.OutputStream.Write(body, 0, body.Length);
+                context.Response.Close();
+            }, null);
+            var baseUrl = typeof(UrlHelper).GetField("_baseUrl", BindingFlags.NonPublic | BindingFlags.Static);
+            var serverUrl = baseUrl.GetValue(null);
+            baseUrl.SetValue(null, "//127.0.0.1:" + port);
+            try
+            {
+                var client = new VeltelixBsoClient();
+                client.SetToken("session=abc");
+                var error = Assert.ThrowsAny<Exception>(() => client.CreateBso(7).GetAwaiter().GetResult());
+                Assert.Equal("Нет доступа к бланкам", error.InnerException?.Message);
+            }
+            finally
+            {
+                baseUrl.SetValue(null, serverUrl);
+                listener.Close();
             }
         }
 

@@ -129,13 +129,13 @@ namespace Veltelix.Booking.AgentService.Controllers
                 Application.Instance.TicketPrintingDictionary.TryAdd(ticketHashtable.GetString("Number"),                    
                      new DrawingTicketPrinter(
                         printingTicketInfo, ticket.PrintingConfiguration, ticketHashtable.Hashtable));
+            }
 
-                // Checked after every ticket, so the final-BSO event can be raised once per
-                // remaining ticket once printing has stopped.
-                if (Application.Instance.PrintService.PrintingWasStopped)
-                {
-                    StateSynchronizationController.RaiseReachedFinalBsoEvent();
-                }
+            // Checked once the whole batch is queued, so the final-BSO event is raised once for a
+            // batch that arrives while printing is stopped.
+            if (Application.Instance.PrintService.PrintingWasStopped)
+            {
+                StateSynchronizationController.RaiseReachedFinalBsoEvent();
             }
         }
     }

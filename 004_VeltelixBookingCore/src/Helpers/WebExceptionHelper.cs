@@ -23,6 +23,8 @@ namespace Veltelix.Booking.Core.Helpers
                 var stream = response.GetResponseStream();
                 var reader = new StreamReader(stream);
                 serverErrorMessage = reader.ReadToEnd();
+                reader.Dispose();
+                response.Dispose();
             }
             catch
             {

@@ -122,14 +122,19 @@ namespace Veltelix.Booking.Core.VeltelixApi
 
                     if(string.IsNullOrEmpty(publicMessage))
                     {
-                        // A 500 error without a public message becomes a generic exception. Other
-                        // non-success statuses fall through to deserialization.
+                        // A 500 error without a public message becomes a generic exception.
                         throw new Exception("Необработанное исключение");
                     }
                     else
                     {
                         throw new HttpRequestException(publicMessage);
                     }
+                }
+
+                // Any other error status is not a blank either.
+                if (!response.IsSuccessStatusCode)
+                {
+                    throw new HttpRequestException(TryGetExceptionPublicMessageFromResponseBody(responseBody) ?? response.ReasonPhrase);
                 }
 
                 // Try to deserialize object from body
@@ -151,6 +156,10 @@ namespace Veltelix.Booking.Core.VeltelixApi
             catch (OperationCanceledException)
             {
                 return null;
+            }
+            finally
+            {
+                httpClient.Dispose();
             }
         }
     }

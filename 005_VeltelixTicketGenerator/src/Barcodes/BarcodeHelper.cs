@@ -19,11 +19,13 @@ namespace Veltelix.TicketGenerator.Barcodes
 				LabelPosition = LabelPositions.BOTTOMRIGHT,				
 				LabelFont = new Font("PT-Sans", 12)
 			};
+			// The alignment is set before the image is drawn by Encode.
+			barcode.Alignment = AlignmentPositions.LEFT;
 			// A null data value throws before this, at Trim.
 			barcode.Encode(MapBarcodeType(barcodeType), cleanData, width, height);
-			barcode.Alignment = AlignmentPositions.LEFT;
 			var ms = new MemoryStream();
 			barcode.SaveImage(ms, SaveTypes.PNG);
+			barcode.LabelFont.Dispose();
 			ms.Seek(0, SeekOrigin.Begin);
 			return ms;
 		}

@@ -31,8 +31,9 @@ namespace Veltelix.Booking.ReceiptPrintingService.ReceiptPrinters
             _pictureNumber = pictureNumber;
             // Reads the 32-bit registry view, so the key is found under the 32-bit hive even when
             // the process runs as 64-bit.
-            var driverRegistryPath = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32)
-                .OpenSubKey(@"SOFTWARE\ATOL\Drivers\10.0\KKT");
+            var baseRegistryKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32);
+            var driverRegistryPath = baseRegistryKey.OpenSubKey(@"SOFTWARE\ATOL\Drivers\10.0\KKT");
+            baseRegistryKey.Dispose();
             // A missing key stops construction outright, unlike a driver build failure, which is
             // only logged.
             if (driverRegistryPath == null)
@@ -41,6 +42,7 @@ namespace Veltelix.Booking.ReceiptPrintingService.ReceiptPrinters
             // A missing INSTALL_DIR value still yields a path ending in "\bin", and the failure
             // only shows when the driver is built.
             _driverPath = driverRegistryPath.GetValue("INSTALL_DIR")?.ToString() + @"\bin";
+            driverRegistryPath.Dispose();
             _comPort = comPort;
 
             try
@@ -57,14 +59,21 @@ namespace Veltelix.Booking.ReceiptPrintingService.ReceiptPrinters
         }
 
         /// <summary>
-        /// Close runs before Dispose; a failure in either is logged and rethrown to the caller.
+        /// Close runs before Dispose, and Dispose runs even when Close fails; a failure in either is
+        /// logged and rethrown to the caller.
         /// </summary>
         public void Dispose()
         {
             try
             {
-                _atolDriver?.Close();
-                _atolDriver?.Dispose();
+                try
+                {
+                    _atolDriver?.Close();
+                }
+                finally
+                {
+                    _atolDriver?.Dispose();
+                }
             }
             catch (Exception e)
             {
@@ -298,11 +307,11 @@ namespace Veltelix.Booking.ReceiptPrintingService.ReceiptPrinters
                         _atolDriver.CloseReceipt();
                         break;
                     }
-                    // An unknown FFD version only raises Error; the correction receipt opened
-                    // above is left unclosed and no exception is thrown.
+                    // An unknown FFD version cancels the correction receipt opened above and fails.
                     default:
                         OnError("Версия ФФД не установлена. Обратитесь к поставщику оборудования!");
-                        break;
+                        _atolDriver.CancelReceipt();
+                        throw new Exception("FFD version is not set");
                 }
             }
             catch (Exception e)

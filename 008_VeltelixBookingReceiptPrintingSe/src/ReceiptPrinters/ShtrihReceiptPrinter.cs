@@ -191,6 +191,11 @@ namespace Veltelix.Booking.ReceiptPrintingService.ReceiptPrinters
             {
                 OnError($"Не удалось зарегистрировать чек в ККТ Штрих: {e.Message}");
                 _logger.Write(new {Message = "Can't register correction receipt", Exception = LoggerHelper.UnwindEx(e), e.StackTrace}, new[] { "warning", "shtrih-error" });
+                // A correction receipt left open on the device is cancelled.
+                if (!CheckDocumentClosed())
+                {
+                    _atolDriver.CancelReceipt();
+                }
                 throw;
             }
             finally
@@ -220,13 +225,9 @@ namespace Veltelix.Booking.ReceiptPrintingService.ReceiptPrinters
             _atolDriver.CashOutcome(sum);
         }
 
-        /// <summary>
-        /// Returns IsDocumentOpened, so true means a document is open, the reverse of what the name
-        /// says and of the Atol printer.
-        /// </summary>
         public bool CheckDocumentClosed()
         {
-            return _atolDriver.IsDocumentOpened();
+            return !_atolDriver.IsDocumentOpened();
         }
 
         public void SetEncashmentParameter(bool performEncashment)

@@ -42,7 +42,9 @@ namespace Veltelix.Booking.ReceiptPrintingService.Services
             // constructor throws if the key is missing, because that step is outside the try.
             var key = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32);
             var atolKey = key.OpenSubKey(@"SOFTWARE\ATOL\Drivers\10.0\KKT");
+            key.Dispose();
             _driverPath = atolKey.GetValue("INSTALL_DIR").ToString() + "\\bin";
+            atolKey.Dispose();
             _comPort = comPort;
             try
             {
@@ -105,9 +107,9 @@ namespace Veltelix.Booking.ReceiptPrintingService.Services
             if (shiftState.ShiftState == ShiftState.ShiftIsOpened || shiftState.ShiftState == ShiftState.ShiftIsExpired)
             {
                 _shiftIsOpened = true;
-                // The opening time is stored as the device-reported time minus 24 hours, and
-                // CheckServiceUptime measures the 24-hour limit from this stored value.
-                _shiftOpeningTime = shiftState.ShiftOpeningTime - TimeSpan.FromHours(24);
+                // CheckServiceUptime measures the 24-hour limit from the device-reported opening
+                // time.
+                _shiftOpeningTime = shiftState.ShiftOpeningTime;
             }
             UpdateCashAmount();
         }
@@ -158,9 +160,9 @@ namespace Veltelix.Booking.ReceiptPrintingService.Services
             try
             {
                 _atolDriver.OperatorLogin(_operatorName, _operatorInn);
+                _atolDriver.OpenShift();
                 _shiftOpeningTime = DateTime.Now;
                 _shiftIsOpened = true;
-                _atolDriver.OpenShift();
             }
             catch (Exception e)
             {
@@ -192,10 +194,10 @@ namespace Veltelix.Booking.ReceiptPrintingService.Services
                 // written, because the cached value is null.
                 if (!(_performEncashmentParameter.HasValue && _performEncashmentParameter.Value == model.PerformEncashment))
                 {
-                    // The cache is updated before the device call. If SetEncashmentParameter
-                    // throws, the next close with the same flag will not retry the write.
-                    _performEncashmentParameter = model.PerformEncashment;
+                    // The cache is updated after the device call, so a failed write is retried on
+                    // the next close.
                     SetEncashmentParameter(model.PerformEncashment);
+                    _performEncashmentParameter = model.PerformEncashment;
                 }
 
                 _atolDriver.CloseShift();
@@ -399,9 +401,11 @@ namespace Veltelix.Booking.ReceiptPrintingService.Services
                 }
                 else
                 {
-                    // With any other FFD version, nothing is registered and no exception is
-                    // thrown, so the caller sees success.
+                    // With any other FFD version, nothing is registered: the opened receipt is
+                    // cancelled and the call fails.
                     OnServiceError(new ServiceErrorEventArgs {Message = $"Версия ФФД не установлена. Обратитесь к поставщику оборудования!"});
+                    _atolDriver.CancelReceipt();
+                    throw new Exception("FFD version is not set");
                 }
             }
             catch (Exception e)
@@ -541,6 +545,8 @@ namespace Veltelix.Booking.ReceiptPrintingService.Services
             {
                 OnServiceError(new ServiceErrorEventArgs {Message = $"Не удалось напечатать билеты: {e.Message}"});
                 _logger.Write(new {Message = "Can't print order receipt", Exception = LoggerHelper.UnwindEx(e), e.StackTrace}, tags: new[] {"warning", "atol-error"});
+                // Ends the non-fiscal document left open, so later receipts can start.
+                _atolDriver.EndNonFiscalDocument();
                 throw;
             }
         }

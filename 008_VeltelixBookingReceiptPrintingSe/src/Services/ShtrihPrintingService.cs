@@ -158,8 +158,8 @@ namespace Veltelix.Booking.ReceiptPrintingService.Services
                 {
                     if (_performEncashmentParameter == null || _performEncashmentParameter != model.PerformEncashment)
                     {
+                        _shtrihMDriver.SetEncashmentParameter(model.PerformEncashment);
                         _performEncashmentParameter = model.PerformEncashment;
-                        _shtrihMDriver.SetEncashmentParameter(_performEncashmentParameter.Value);
                     }
                     _shtrihMDriver.CloseShift();
                     _shiftIsOpened = false;

@@ -127,15 +127,14 @@ namespace Veltelix.TicketMaker.ViewModel
         private void OnLoadEventsCommand()
         {
             // Events are downloaded off the UI thread so the window stays responsive while
-            // loading.
+            // loading; the UI thread's dispatcher is taken here, before the worker starts.
+            var dispatcher = Dispatcher.CurrentDispatcher;
             var loadEventThread = new System.Threading.Thread(() =>
             {
                 try
                 {
                     _cachedEvents = VeltelixService.Instance.LoadAllEvents();
-                    // Dispatcher.CurrentDispatcher on this worker thread returns that thread's own
-                    // dispatcher, not the UI one, so this runs on the worker.
-                    Dispatcher.CurrentDispatcher.Invoke(() =>
+                    dispatcher.Invoke(() =>
                     {
                         Hosts = _cachedEvents.GroupBy(x => x.CompanyId)
                             .Select(x =>
@@ -150,17 +149,16 @@ namespace Veltelix.TicketMaker.ViewModel
                         IsLoadingEvents = false;
                     });
                 }
-                catch
+                catch (Exception e)
                 {
-                    // A failed download only breaks into an attached debugger; IsLoadingEvents
-                    // then stays true.
-                    System.Diagnostics.Debugger.Break();
+                    // A failed download ends the loading state and tells the user.
+                    if (System.Diagnostics.Debugger.IsAttached) System.Diagnostics.Debugger.Break();
+                    dispatcher.Invoke(() => IsLoadingEvents = false);
+                    MessageBox.Show("Не удалось загрузить события: " + e.Message);
                 }
             });
-            loadEventThread.Start();
-            // Set after Start, so a very fast load could reset the flag before this line raises it
-            // again.
             IsLoadingEvents = true;
+            loadEventThread.Start();
         }
 
         /// <summary>
@@ -809,6 +807,8 @@ namespace Veltelix.TicketMaker.ViewModel
                 bitmap.SetResolution(image.HorizontalResolution, image.VerticalResolution);
                 var graphics = Graphics.FromImage(bitmap);
                 graphics.DrawImage(image, _shiftImageX, _shiftImageY);
+                graphics.Dispose();
+                image.Dispose();
                 image = bitmap;
             }
 
@@ -821,9 +821,12 @@ namespace Veltelix.TicketMaker.ViewModel
                 bitmap.SetResolution(image.Width / (BlankWidth / 25.4f), image.Width / (BlankWidth / 25.4f));
                 var graphics = Graphics.FromImage(bitmap);
                 DrawingHelper.DrawCalibrationLines(graphics, ScaleX, ScaleY);
+                graphics.Dispose();
+                image.Dispose();
                 image = bitmap;
             }
 
+            var previousImage = Image;
             if (!IsHideAllElements)
             {
                 var drawElements =
@@ -831,11 +834,14 @@ namespace Veltelix.TicketMaker.ViewModel
                         .Select(ConvertHelper.ConvertToElementsModel)
                         .Select(x => ElementPrepareHelper.PrepareElement(x, printingTicketModel));
                 Image = ImageDrawerHelper.CreateFromImage(image, Opacity, BlankWidth, drawElements, ScaleX, ScaleY, true);
+                image.Dispose();
             }
             else
             {
                 Image = image;
             }
+            // The shown image is replaced, so the old one (and a blank file it holds) is released.
+            previousImage?.Dispose();
         }
 
         private Image CreateEmptyImage()
