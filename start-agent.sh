@@ -7,7 +7,7 @@ set -euo pipefail
 ROOT="$(cd "$(dirname "$0")" && pwd)"
 SERVER_PORT="${SERVER_PORT:-14980}"
 
-dotnet build -v q -nologo "$ROOT/002_VeltelixBookingAgentService/Veltelix.Booking.AgentService.csproj"
+dotnet build -v q -nologo "$ROOT/src/Veltelix.Booking.AgentService/Veltelix.Booking.AgentService.csproj"
 dotnet build -v q -nologo "$ROOT/stubs/Servers/Veltelix.Stubs.Servers.csproj"
 
 # CUPS and its PDF printer (PDFs land under ~/PDF).
@@ -38,5 +38,5 @@ SERVER_DIR="$ROOT/stubs/Servers/bin/Debug/net48"
 server=$!
 trap 'kill $server 2>/dev/null || true' EXIT
 
-cd "$ROOT/002_VeltelixBookingAgentService/bin/Debug/net48"
+cd "$ROOT/src/Veltelix.Booking.AgentService/bin/Debug/net48"
 MONO_REGISTRY_PATH="$ROOT/stubs/registry" mono Veltelix.Booking.AgentService.exe with-http "with-server-127.0.0.1:$SERVER_PORT"
