@@ -150,13 +150,13 @@ namespace Veltelix.Booking.AtolPrintingService
             };
         }
 
-        public void OperatorLogin(string operatornName, string operatorInn, double cashLimit)
+        public void OperatorLogin(string operatorName, string operatorInn, double cashLimit)
         {
             CheckDriverIsInitialize();
 
             try
             {
-                _atolDriver.OperatorLogin(operatornName, operatorInn);
+                _atolDriver.OperatorLogin(operatorName, operatorInn);
                 // The limit is stored only after the device accepts the login.
                 _cashLimit = cashLimit;
             }
