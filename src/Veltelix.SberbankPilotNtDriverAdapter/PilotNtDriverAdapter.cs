@@ -325,7 +325,7 @@ namespace Veltelix.SberbankPilotNtDriverAdapter
         /// <param name="department">Подразделение.</param>
         /// <returns></returns>
         /// <exception cref="PilotNtDriverAdapterException">Исключение адаптера.</exception>
-        public Model.AuthAnswer13 AuthorizePurchase(int amount, int department = 0)
+        public AuthAnswer13 AuthorizePurchase(int amount, int department = 0)
         {
             // Department is cast to uint, so a negative value wraps, for example -1 becomes
             // 4294967295.
@@ -374,7 +374,7 @@ namespace Veltelix.SberbankPilotNtDriverAdapter
         /// <param name="department">Подразделение.</param>
         /// <returns></returns>
         /// <exception cref="PilotNtDriverAdapterException">Исключение адаптера.</exception>
-        public Model.AuthAnswer13 AuthorizeRefund(int amount, string rrn, int department = 0)
+        public AuthAnswer13 AuthorizeRefund(int amount, string rrn, int department = 0)
         {
             var authAnswer = new AuthAnswer13
             {
