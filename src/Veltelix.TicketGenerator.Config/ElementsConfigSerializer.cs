@@ -18,8 +18,7 @@ namespace Veltelix.TicketGenerator.Config
 
         public static string Serialize<T>(T config)
         {
-            var serializedConfig = JsonConvert.SerializeObject(config, Settings);
-            return serializedConfig;
+            return JsonConvert.SerializeObject(config, Settings);
         }
 
         /// <summary>

@@ -4,7 +4,7 @@ namespace Veltelix.TicketGenerator.Config
 {
     /// <summary>
     /// Layout saved by ElementsConfigSerializer; for example ShiftViewXInPixels is stored under the
-    /// key shift_view_x_in_pixels.
+    /// key shift_view_xin_pixels.
     /// </summary>
     public class TicketRenderingConfig
     {

@@ -12,51 +12,50 @@ namespace Veltelix.TicketGenerator.Config.Helpers
         /// </summary>
         public static Hashtable Parse(string json)
         {
-            var jObject = JObject.Parse(json);
-            return ParseObject(jObject);
+            return ParseObject(JObject.Parse(json));
         }
 
-        private static Hashtable ParseObject(JObject token)
+        private static Hashtable ParseObject(JObject jObject)
         {
-            var ht = new Hashtable();
-            foreach (var p in token.Properties())
+            var hashtable = new Hashtable();
+            foreach (var property in jObject.Properties())
             {              
                 // Hashtable.Add throws on a duplicate key, so a repeated property name in one
                 // object fails the whole parse.
-                ht.Add(p.Name, GetValue(p.Value));                
+                hashtable.Add(property.Name, GetValue(property.Value));                
             }
 
-            return ht;
+            return hashtable;
         }
 
-        private static object GetValue(JToken p)
+        private static object GetValue(JToken token)
         {
-            switch (p.Type)
+            switch (token.Type)
             {
                 case JTokenType.Boolean:
-                    return p.Value<bool>();
+                    return token.Value<bool>();
                 case JTokenType.Integer:
                     // Integers are narrowed to int, so a value outside the int range throws here
                     // instead of being widened.
-                    return p.Value<int>();
+                    return token.Value<int>();
                 case JTokenType.Float:
                     // Floats become single precision, so doubles lose digits.
-                    return p.Value<float>();
+                    return token.Value<float>();
                 case JTokenType.String:
-                    return p.Value<string>();
+                    return token.Value<string>();
                 case JTokenType.Uri:
-                    return p.Value<string>();
+                    return token.Value<string>();
                 case JTokenType.Object:
-                    return ParseObject((JObject)p);
+                    return ParseObject((JObject)token);
                 case JTokenType.Array:
-                    return ParseArray((JArray)p);
+                    return ParseArray((JArray)token);
                 case JTokenType.Null:
                     return null;
                 case JTokenType.Undefined:
                     return null;
                 default:
                     // Dates, GUIDs, TimeSpans and raw tokens end up as their string form.
-                    return p.ToString();
+                    return token.ToString();
             }
         }
 
@@ -66,13 +65,13 @@ namespace Veltelix.TicketGenerator.Config.Helpers
         /// </summary>
         private static object ParseArray(JArray array)
         {
-            var vals = new List<object>();
-            foreach (var p in array)
+            var values = new List<object>();
+            foreach (var item in array)
             {
-                vals.Add(GetValue(p));
+                values.Add(GetValue(item));
             }
 
-            return vals.ToArray();
+            return values.ToArray();
         }
     }
 }

@@ -4,7 +4,7 @@ namespace Veltelix.TicketGenerator.Config.Helpers
 {
     public static class SnakeCaseConverter
     {
-        private const char _SEPARATOR = '_';
+        private const char Separator = '_';
 
         /// <summary>
         /// A run of capitals stays one word: "ShiftViewXInPixels" becomes "shift_view_xin_pixels".
@@ -24,7 +24,7 @@ namespace Veltelix.TicketGenerator.Config.Helpers
                 {
                     if (!lastWasUpper)
                     {
-                        builder.Append(_SEPARATOR);
+                        builder.Append(Separator);
                     }
                     lastWasUpper = true;
                 }
@@ -49,7 +49,7 @@ namespace Veltelix.TicketGenerator.Config.Helpers
             {
                 char current = value[i];
 
-                if (current != _SEPARATOR)
+                if (current != Separator)
                 {
                     builder.Append(current);
                     continue;
