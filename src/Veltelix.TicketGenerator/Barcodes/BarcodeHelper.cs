@@ -43,9 +43,15 @@ namespace Veltelix.TicketGenerator.Barcodes
 		}
 	}
 
+	/// <summary>
+	/// Selects which barcode kind is printed on a ticket.
+	/// </summary>
 	public enum BarcodeType
 	{
 		Code128b,
+		/// <summary>
+		/// Retail-style numeric code.
+		/// </summary>
 		Ean13
 	}
 }
