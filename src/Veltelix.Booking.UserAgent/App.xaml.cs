@@ -45,9 +45,9 @@ namespace Veltelix.Booking.UserAgent
                 MessageBox.Show(ex.Message, "Ошибка при проверке браузера", MessageBoxButton.OK, MessageBoxImage.Error);
                 throw;
             }
-            catch (Exception ex) when (ex.InnerException is InvalidConfigurationException e1)
+            catch (Exception ex) when (ex.InnerException is InvalidConfigurationException configurationException)
             {
-                MessageBox.Show(e1.Message, "Ошибка в файле конфигурации", MessageBoxButton.OK, MessageBoxImage.Error);
+                MessageBox.Show(configurationException.Message, "Ошибка в файле конфигурации", MessageBoxButton.OK, MessageBoxImage.Error);
                 throw;
             }
             catch (Exception)
