@@ -102,8 +102,7 @@ namespace Veltelix.Booking.AgentService
                 try
                 {
                     var model = JsonHelper.Deserialize<UseBookingShiftModel>(Request.Body.AsString());
-                    var val = model.UseBookingShift;
-                    PrintingController.SetBookingShiftSetting(val);
+                    PrintingController.SetBookingShiftSetting(model.UseBookingShift);
                 }
                 catch (Exception ex)
                 {

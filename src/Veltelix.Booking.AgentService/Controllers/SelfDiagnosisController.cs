@@ -100,13 +100,12 @@ namespace Veltelix.Booking.AgentService.Controllers
             var httpInterfaceAvailable = CheckUnsecureAgentBindingIsAvailable();
             var httpsInterfaceAvailable = CheckSecureAgentBindingIsAvailable();
 
-            var result = new SelfCheckModel()
+            return new SelfCheckModel()
             {
                 ServerHealthCheck = healthy,
                 HttpInterface = httpInterfaceAvailable,
                 HttpsInterface = httpsInterfaceAvailable
             };
-            return result;
         }
 
         private static bool CheckServerHealthy()

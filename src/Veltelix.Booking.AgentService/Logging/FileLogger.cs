@@ -13,8 +13,7 @@ namespace Veltelix.Booking.AgentService.Logging
 
         private string GetFileName()
         {
-            var dateTime = DateTime.Now;
-            return dateTime.ToString("yyyy-MM-dd") + ".log";
+            return DateTime.Now.ToString("yyyy-MM-dd") + ".log";
         }
 
         private void WriteMessage(string message)
