@@ -28,17 +28,17 @@ namespace Veltelix.Booking.AgentService.Controllers
         {
             // The time of the last poll is recorded here, although nothing in this class reads it.
             _lastHeartbeatRequest = DateTime.Now;
-            var queue = new List<StateSynchModel>();
+            var events = new List<StateSynchModel>();
             while (!_eventQueue.IsEmpty)
             {
-                StateSynchModel result;
-                _eventQueue.TryDequeue(out result);
-                if (result != null)
+                StateSynchModel model;
+                _eventQueue.TryDequeue(out model);
+                if (model != null)
                 {
-                    queue.Add(result);
+                    events.Add(model);
                 }
             }
-            return queue;
+            return events;
         }
 
         private static void LogEvent(StateSynchModel e)
