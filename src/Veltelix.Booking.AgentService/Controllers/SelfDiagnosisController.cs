@@ -183,19 +183,19 @@ namespace Veltelix.Booking.AgentService.Controllers
         private static bool CheckAgentRunningStatus(HttpResponseMessage response)
         {
             var responseContent = response.Content.ReadAsStringAsync().ConfigureAwait(false).GetAwaiter().GetResult();
-            var serverName = string.Empty;
+            var runningVersion = string.Empty;
             try
             {
-                // A body that is not JSON, or has no "running" key, leaves serverName empty or
+                // A body that is not JSON, or has no "running" key, leaves runningVersion empty or
                 // null, and the check returns false.
-                serverName = JsonConvert.DeserializeObject<JObject>(responseContent)["running"]?.Value<string>();
+                runningVersion = JsonConvert.DeserializeObject<JObject>(responseContent)["running"]?.Value<string>();
             }
             catch
             {
                 // ignored
             }
 
-            return !string.IsNullOrEmpty(serverName);
+            return !string.IsNullOrEmpty(runningVersion);
         }
     }
 }
