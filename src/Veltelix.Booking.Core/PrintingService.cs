@@ -178,10 +178,10 @@ namespace Veltelix.Booking.Core
                 var ticketsPerPage = ArgumentsInstanceManager.Instance.GetValue<int?>("tickets-per-page", val => int.Parse(val)) ?? 1;
 
                 //мм, полученные из api принтера
-                float printableWidth = UnitConverter.InchsToMillimeters(_doc.DefaultPageSettings.PrintableArea.X / 100);
+                float printableAreaX = UnitConverter.InchsToMillimeters(_doc.DefaultPageSettings.PrintableArea.X / 100);
                 // PrintableArea is in hundredths of an inch, hence the division by 100 before
                 // conversion to millimetres.
-                float printableHeight = UnitConverter.InchsToMillimeters(_doc.DefaultPageSettings.PrintableArea.Y / 100);
+                float printableAreaY = UnitConverter.InchsToMillimeters(_doc.DefaultPageSettings.PrintableArea.Y / 100);
 
                 float offsetX = ArgumentsInstanceManager.Instance.GetValue<float?>("offset-x", val => float.Parse(val)) ?? 0;
                 float offsetY = ArgumentsInstanceManager.Instance.GetValue<float?>("offset-y", val => float.Parse(val)) ?? 0;
@@ -191,8 +191,8 @@ namespace Veltelix.Booking.Core
                 // Subtracting the printable area origin makes the configured offset measured from
                 // the physical paper edge. Example: offset 10 mm with a 4 mm hard margin draws at
                 // 6 mm inside the printable area.
-                float actualX = offsetX - printableWidth;
-                float actualY = offsetY - printableHeight;
+                float actualX = offsetX - printableAreaX;
+                float actualY = offsetY - printableAreaY;
 
                 //мм, полученные из аргументов командной строки
                 //приводим их к пикселям
