@@ -48,20 +48,20 @@ namespace Veltelix.Booking.Core.Printing
            
             // Dots per millimetre. The context carries pixels, while the translation below uses
             // millimetres.
-            float dpi = ctx.Graphics.DpiX / 25.4f;
+            float dotsPerMillimeter = ctx.Graphics.DpiX / 25.4f;
 
-            float actualX = ctx.X / dpi;
+            float actualX = ctx.X / dotsPerMillimeter;
             // Stacks tickets down the page. Example: Index 2, Height 50 and a 3 mm gap put the
             // ticket 106 mm below Y.
-            float actualY = ctx.Y / dpi + ctx.Index * _ticketPrintingConfig.Height + ctx.Index * ctx.IntervalBetweenTickets / dpi;
+            float actualY = ctx.Y / dotsPerMillimeter + ctx.Index * _ticketPrintingConfig.Height + ctx.Index * ctx.IntervalBetweenTickets / dotsPerMillimeter;
 
 
             ctx.Graphics.TranslateTransform(actualX, actualY);
 
-            System.DateTime dtTemp = System.DateTime.Now;
+            System.DateTime now = System.DateTime.Now;
             // The three-letter year pattern still prints at least four digits.
-            _printingTicketModel["printDate"] = dtTemp.ToString("yyy.MM.dd");
-            _printingTicketModel["printTime"] = dtTemp.ToString("HH:mm");
+            _printingTicketModel["printDate"] = now.ToString("yyy.MM.dd");
+            _printingTicketModel["printTime"] = now.ToString("HH:mm");
 
             foreach (var element in _ticketPrintingConfig.Elements)
             {
