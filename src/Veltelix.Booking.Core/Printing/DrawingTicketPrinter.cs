@@ -44,7 +44,7 @@ namespace Veltelix.Booking.Core.Printing
                 BarcodeScale = ArgumentsInstanceManager.Instance.GetValue<int?>("barcode-scale", str => int.Parse(str)),
             };
 
-            System.Drawing.Drawing2D.Matrix savedTransform = ctx.Graphics.Transform;
+            Matrix savedTransform = ctx.Graphics.Transform;
            
             // Dots per millimetre. The context carries pixels, while the translation below uses
             // millimetres.
