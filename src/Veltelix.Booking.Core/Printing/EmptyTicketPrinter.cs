@@ -20,7 +20,7 @@ namespace Veltelix.Booking.Core.Printing
             get { return _printingTicketInfo; }
         }
 
-        public void Render(TicketPrintingContext g)
+        public void Render(TicketPrintingContext ctx)
         {
           
         }

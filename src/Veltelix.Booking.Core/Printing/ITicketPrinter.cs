@@ -9,6 +9,6 @@ namespace Veltelix.Booking.Core.Printing
     {
         PrintingTicketInfo PrintingTicketInfo { get; }
 
-        void Render(TicketPrintingContext g);
+        void Render(TicketPrintingContext ctx);
     }
 }
