@@ -43,13 +43,13 @@ namespace Veltelix.Booking.Core.Helpers
 
                 if (jObject != null)
                 {
-                    var tag = jObject.GetValue("message");
+                    var messageToken = jObject.GetValue("message");
                     // Only a string "message" is used; numbers, objects or null tokens fall
                     // through to the default.
-                    if (tag != null && tag.Type == JTokenType.String)
+                    if (messageToken != null && messageToken.Type == JTokenType.String)
                     {
                         // The original WebException is kept as the inner exception for logging.
-                        return new Exception(tag.Value<string>(), ex);
+                        return new Exception(messageToken.Value<string>(), ex);
                     }
                 }
             }
