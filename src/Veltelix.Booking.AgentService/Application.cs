@@ -47,7 +47,7 @@ namespace Veltelix.Booking.AgentService
 
         public IPaymentTerminalService PaymentTerminalService { get; private set; }
 
-        public TicketPrintingQuenueService TicketPrintingQuenueService { get; }
+        public TicketPrintingQueueService TicketPrintingQueueService { get; }
 
         public TicketRenderingConcurrentQueue TicketRenderingQueue { get; }
 
@@ -73,10 +73,10 @@ namespace Veltelix.Booking.AgentService
 
             TicketPrintingDictionary = new ConcurrentDictionary<string, ITicketPrinter>();
 
-            // PrintingService and TicketPrintingQuenueService share the same dictionary and queue,
+            // PrintingService and TicketPrintingQueueService share the same dictionary and queue,
             // which is why CancelPrinting can clear both from here.
             PrintService = new PrintingService(Logger, TicketPrintingDictionary, TicketRenderingQueue, PrintingController.GetSelectedPrinter(), VeltelixClient);
-            TicketPrintingQuenueService = new TicketPrintingQuenueService(Logger, TicketPrintingDictionary, PrintService);
+            TicketPrintingQueueService = new TicketPrintingQueueService(Logger, TicketPrintingDictionary, PrintService);
 
             // Receipt setup must come first: the payment terminal factory is handed
             // ReceiptPrintingService, which is null when receipts are disabled.

@@ -12,7 +12,7 @@ namespace Veltelix.Booking.AgentService
         public Runner()
         {
             Application.Instance.Logger.Write("Application Facade initialized.", null);
-            Application.Instance.TicketPrintingQuenueService.Start();
+            Application.Instance.TicketPrintingQueueService.Start();
 
             Application.Instance.RunReceiptPrintingService();
 

@@ -22,7 +22,7 @@ namespace Veltelix.Booking.Core
     /// </summary>
     public class PrintingService
     {
-        public bool UseBookignShift { get; set; }
+        public bool UseBookingShift { get; set; }
         private object _synchPrinterResolution = new object();
         private readonly ILogger _logger;
         private readonly PrintDocument _doc;
@@ -178,10 +178,10 @@ namespace Veltelix.Booking.Core
                 var ticketsPerPage = ArgumentsInstanceManager.Instance.GetValue<int?>("tickets-per-page", val => int.Parse(val)) ?? 1;
 
                 //мм, полученные из api принтера
-                float printableAreaX = UnitConverter.InchsToMillimeters(_doc.DefaultPageSettings.PrintableArea.X / 100);
+                float printableAreaX = UnitConverter.InchesToMillimeters(_doc.DefaultPageSettings.PrintableArea.X / 100);
                 // PrintableArea is in hundredths of an inch, hence the division by 100 before
                 // conversion to millimetres.
-                float printableAreaY = UnitConverter.InchsToMillimeters(_doc.DefaultPageSettings.PrintableArea.Y / 100);
+                float printableAreaY = UnitConverter.InchesToMillimeters(_doc.DefaultPageSettings.PrintableArea.Y / 100);
 
                 float offsetX = ArgumentsInstanceManager.Instance.GetValue<float?>("offset-x", val => float.Parse(val)) ?? 0;
                 float offsetY = ArgumentsInstanceManager.Instance.GetValue<float?>("offset-y", val => float.Parse(val)) ?? 0;
@@ -215,7 +215,7 @@ namespace Veltelix.Booking.Core
 
                     // The blank is requested before drawing, so a ticket whose blank fails is never
                     // drawn on the page.
-                    if (UseBookignShift)
+                    if (UseBookingShift)
                     {
                         VeltelixBso veltelixBso;
                         try

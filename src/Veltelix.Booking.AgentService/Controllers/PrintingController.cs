@@ -42,12 +42,12 @@ namespace Veltelix.Booking.AgentService.Controllers
 
         public static bool IsUsingBookingShiftRightNow()
         {
-            return Application.Instance.PrintService.UseBookignShift;
+            return Application.Instance.PrintService.UseBookingShift;
         }
 
 	    public static void SetBookingShiftSetting(bool useBookingShift)
 	    {
-            Application.Instance.PrintService.UseBookignShift = useBookingShift;
+            Application.Instance.PrintService.UseBookingShift = useBookingShift;
 	        Application.Instance.Logger.Write(string.Format("PrintService.UseBookingShift flag is set to {0}", useBookingShift));
 	    }
 

@@ -18,7 +18,7 @@ namespace Veltelix.Booking.Core.Helpers
             return mm / 25.4f;
         }
 
-        public static float InchsToMillimeters(float inch)
+        public static float InchesToMillimeters(float inch)
         {
             return inch * 25.4f;
         }

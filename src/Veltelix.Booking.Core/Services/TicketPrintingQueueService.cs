@@ -12,7 +12,7 @@ namespace Veltelix.Booking.Core.Services
     /// Background thread that drives printing while any ticket printer is pending and printing is
     /// not stopped, and idles in 10 ms sleeps otherwise.
     /// </summary>
-    public class TicketPrintingQuenueService
+    public class TicketPrintingQueueService
     {
         private bool _isStarted;
         private readonly Thread _serviceThread;
@@ -34,7 +34,7 @@ namespace Veltelix.Booking.Core.Services
             }
         }
 
-        public TicketPrintingQuenueService(ILogger logger,
+        public TicketPrintingQueueService(ILogger logger,
             ConcurrentDictionary<string, ITicketPrinter> ticketPrintingDictionary, PrintingService printService)
         {
             _logger = logger;
