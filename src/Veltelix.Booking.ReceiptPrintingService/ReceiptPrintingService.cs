@@ -241,11 +241,11 @@ namespace Veltelix.Booking.ReceiptPrintingService
                 _receiptPrinter.BeginNonFiscalDocument();
                 _receiptPrinter.BeginOrderInReceiptPart();
 
-                foreach (TicketReceiptModel receipt in order.TicketsInOrder)
+                foreach (TicketReceiptModel ticket in order.TicketsInOrder)
                 {
                     if (_printingParameters.PrintBarcodeOnTicket)
                     {
-                        _receiptPrinter.PrintBarcodeImage(receipt.BarcodeKey);
+                        _receiptPrinter.PrintBarcodeImage(ticket.BarcodeKey);
                         _receiptPrinter.FeedDocument(1);
                     }
 
@@ -256,22 +256,22 @@ namespace Veltelix.Booking.ReceiptPrintingService
                     _receiptPrinter.FeedDocument(1);
 
                     // The tariff line appears only for tickets not on the event's default tariff.
-                    if (receipt.TariffId != order.EventDefaultTariffId)
+                    if (ticket.TariffId != order.EventDefaultTariffId)
                     {
-                        PrintWithCaption("Тариф:", receipt.Tariff);
+                        PrintWithCaption("Тариф:", ticket.Tariff);
                         _receiptPrinter.FeedDocument(1);
                     }
 
                     if (_printingParameters.PrintTicketPrice)
                     {
-                        PrintText(GetTicketPrice(receipt));
+                        PrintText(GetTicketPrice(ticket));
                         _receiptPrinter.FeedDocument(1);
                     }
 
-                    PrintText(receipt.ZoneName);
-                    PrintText(receipt.TicketType);
+                    PrintText(ticket.ZoneName);
+                    PrintText(ticket.TicketType);
 
-                    string rowAndSeatText = GetTextWithCaption("ряд", receipt.RowNumber) + " " + GetTextWithCaption("место", receipt.SeatNumber);
+                    string rowAndSeatText = GetTextWithCaption("ряд", ticket.RowNumber) + " " + GetTextWithCaption("место", ticket.SeatNumber);
                     PrintText(rowAndSeatText);
                     _receiptPrinter.FeedDocument(1);
 
@@ -283,7 +283,7 @@ namespace Veltelix.Booking.ReceiptPrintingService
 
                     if (_printingParameters.PrintBarcodeOnTicket)
                     {
-                        _receiptPrinter.PrintQrCodeImage(receipt.QrCodeKey, _printingParameters.QrCodeScale);
+                        _receiptPrinter.PrintQrCodeImage(ticket.QrCodeKey, _printingParameters.QrCodeScale);
                         _receiptPrinter.FeedDocument(1);
                     }
 
