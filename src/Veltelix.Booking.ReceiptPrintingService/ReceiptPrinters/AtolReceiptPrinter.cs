@@ -32,17 +32,17 @@ namespace Veltelix.Booking.ReceiptPrintingService.ReceiptPrinters
             // Reads the 32-bit registry view, so the key is found under the 32-bit hive even when
             // the process runs as 64-bit.
             var baseRegistryKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32);
-            var driverRegistryPath = baseRegistryKey.OpenSubKey(@"SOFTWARE\ATOL\Drivers\10.0\KKT");
+            var driverRegistryKey = baseRegistryKey.OpenSubKey(@"SOFTWARE\ATOL\Drivers\10.0\KKT");
             baseRegistryKey.Dispose();
             // A missing key stops construction outright, unlike a driver build failure, which is
             // only logged.
-            if (driverRegistryPath == null)
+            if (driverRegistryKey == null)
                 throw new Exception("Atol driver not installed");
 
             // A missing INSTALL_DIR value still yields a path ending in "\bin", and the failure
             // only shows when the driver is built.
-            _driverPath = driverRegistryPath.GetValue("INSTALL_DIR")?.ToString() + @"\bin";
-            driverRegistryPath.Dispose();
+            _driverPath = driverRegistryKey.GetValue("INSTALL_DIR")?.ToString() + @"\bin";
+            driverRegistryKey.Dispose();
             _comPort = comPort;
 
             try
