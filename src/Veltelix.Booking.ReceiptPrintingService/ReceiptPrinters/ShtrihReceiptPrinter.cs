@@ -1,363 +1,354 @@
-using System;
+using Veltelix.Booking.ReceiptPrintingService.Enums;
 using Veltelix.Booking.ReceiptPrintingService.Models;
 using Veltelix.Logger;
 using Veltelix.ShtrihDriverAdapter;
-using Veltelix.ShtrihDriverAdapter.Enum;
-using Veltelix.ShtrihDriverAdapter.Model;
-using PrintTextParameters = Veltelix.ShtrihDriverAdapter.Model.PrintTextParameters;
+using Veltelix.ShtrihDriverAdapter.Enums;
+using Veltelix.ShtrihDriverAdapter.Models;
+using System;
+using System.Linq;
+using System.Text.RegularExpressions;
 
 namespace Veltelix.Booking.ReceiptPrintingService.ReceiptPrinters
 {
     /// <summary>
-    /// Register driven through the Shtrih driver; the driver is built only in Initialize.
+    /// Shtrih-M implementation of IReceiptPrinter; several non-fiscal hooks are no-ops because this
+    /// driver has no matching call.
     /// </summary>
     public class ShtrihReceiptPrinter : BaseReceiptPrinter, IReceiptPrinter
     {
+        private ShtrihDriver _shtrihMDriver;
+
         private readonly string _comPort;
         private readonly ILogger _logger;
-        private ShtrihDriver _atolDriver;
-        public event EventHandler<ServiceErrorEventArgs> Error;
 
-        public string VendorName { get; } = "Shtrih";
+        public event EventHandler<ServiceErrorEventArgs> Error;
+        const string CuttingLine = "----8<----";
+
+        public string VendorName => "Shtrih";
 
         /// <summary>
-        /// pictureNumber is accepted but not used.
+        /// Never throws on driver failure: the error is raised through Error and logged, and
+        /// _shtrihMDriver stays null until Initialize retries.
         /// </summary>
-        public ShtrihReceiptPrinter(string comPort, ILogger logger, int pictureNumber = 0)
+        public ShtrihReceiptPrinter(string comPort, ILogger logger)
         {
-            _comPort = comPort;
             _logger = logger;
+            _comPort = comPort;
+            try
+            {
+                EnsureDriver();
+            }
+            catch (Exception ex)
+            {
+                OnError($"Не удалось инициализировать драйвер ККТ ШтрихМ: {ex.Message}");
+                _logger.Write(new { Message = "Can't initialize ShtrihM driver", Exception = LoggerHelper.UnwindEx(ex), ex.StackTrace }, new[] { "warning", "shtrih-error" });
+            }
         }
 
+        /// <summary>
+        /// Rethrows after reporting, so callers disposing this printer must handle a failed close
+        /// themselves.
+        /// </summary>
         public void Dispose()
         {
             try
             {
-                _atolDriver?.Close();
-                _atolDriver?.Dispose();
+                _shtrihMDriver?.Close();
             }
-            catch (Exception e)
+            catch (Exception ex)
             {
-                _logger.Write(new { Message = "Can't close Shtrih driver", Exception = LoggerHelper.UnwindEx(e), e.StackTrace },
-                    new[] { "warning", "shtrih-error" });
-
+                OnError($"Не удалось отключить драйвер ККТ ШТРИХ-М: {ex.Message}");
+                _logger.Write(new { Message = "Can't close shtrih driver", Exception = LoggerHelper.UnwindEx(ex), ex.StackTrace }, new[] { "warning", "shtrih-error" });
                 throw;
             }
         }
 
-        public void Initialize()
+        /// <summary>
+        /// Creates the driver only once; repeated calls keep the existing instance and its COM port
+        /// connection.
+        /// </summary>
+        private void EnsureDriver()
         {
-            if (_atolDriver == null)
-            {
-                _atolDriver = new ShtrihDriver(_comPort);
-            }
-
-            // Unlike the Atol printer, an Open failure here throws straight to the caller.
-            _atolDriver.Open();
-            ServiceStartupCheckers();
+            _shtrihMDriver = _shtrihMDriver ??
+                            new ShtrihDriver(_comPort, SettingsBaudRate.LibfptrPortBr115200);
         }
 
-        public ShiftStateInfo GetShiftState()
+        /// <summary>
+        /// Retries driver creation when the constructor failed, then has the driver check that the
+        /// device responds.
+        /// </summary>
+        public void Initialize()
         {
-            var shiftState = _atolDriver.GetShiftState();
-
-            // Only the Open state counts; this printer has no expired case.
-            if (shiftState.ShiftState == ShiftState.Open)
-            {
-                return new ShiftStateInfo(true, shiftState.ShiftOpeningTime);
-            }
-
-            return new ShiftStateInfo(false, DateTime.MinValue);
+            EnsureDriver();
+            _shtrihMDriver.CheckDevice();
         }
 
         public void CheckDriverIsInitialize()
         {
-            if (_atolDriver == null)
+            if (_shtrihMDriver == null)
             {
-                OnError("Драйвер Штриха не проинициализирован");
+                OnError($"Драйвер ШТРИХ-М не инициализирован");
                 throw new Exception("Shtrih driver is not initialized");
             }
         }
 
         public void OperatorLogin(string operatorName, string operatorInn)
-        {    
-            _atolDriver.OperatorLogin(operatorName, operatorInn);
+        {
+            //Not supported by Shtrih
         }
 
+        /// <summary>
+        /// Most operations call _shtrihMDriver directly and throw NullReferenceException if the
+        /// driver was never created.
+        /// </summary>
         public void OpenShift()
         {
-            _atolDriver.OpenShift();
+            _shtrihMDriver.OpenShift();
         }
 
+        /// <summary>
+        /// Only an opened or expired shift can be closed; any other state throws with the driver's
+        /// description of that state.
+        /// </summary>
         public void CloseShift()
         {
-            _atolDriver.CloseShift();
+            var state = _shtrihMDriver.GetShiftState();
+
+            if (state.ShiftStateCode == StateShift.Opened || state.ShiftStateCode == StateShift.Expired)
+                _shtrihMDriver.CloseShift();
+            else
+                throw new Exception($"Не удалось закрыть смену в ККТ ШТРИХ-М: {state.ShiftStateCodeDescription}");
         }
 
         /// <summary>
-        /// Price is sent gross, with the discount passed separately, which differs from the Atol
-        /// printer.
+        /// Any value other than "Service", including null, maps to Product.
         /// </summary>
-        private static Position CreateTicketPosition(TicketReceiptModel ticket, OrderReceiptModel order)
+        private static ItemType GetReceiptItemType(string receiptItemType)
         {
-            return new Position
+            switch (receiptItemType)
             {
-                Name = GetTicketPositionText(ticket, order),
-                Price = ticket.Price,
-                Quantity = 1,
-                Discount = ticket.Discount,
-                TaxType = IntToTaxType(ticket.TaxSystemValue)
-            };
+                case "Service":
+                    return ItemType.Service;
+                case "Product":
+                    return ItemType.Product;
+                default:
+                    return ItemType.Product;
+            }
         }
 
         /// <summary>
-        /// Tax value 0 maps to TaxType.Common.
+        /// Relies on PaymentType and TypeClose sharing numeric values: Cash = 0, Electronically =
+        /// 1.
         /// </summary>
-        private static Position CreateCommissionPosition(double commissionAmount)
-        {
-            return new Position
-            {
-                Name = CompanyCommissionLabel,
-                Price = commissionAmount,
-                Quantity = 1,
-                TaxType = IntToTaxType(0),
-            };
-        }
-
-        private void RegisterCommissionPosition(double companyCommission)
-        {
-            if (companyCommission > 0)
-            {
-                _atolDriver.RegisterPosition(CreateCommissionPosition(companyCommission));
-            }
-        }
-
-        private static PaymentType GetPaymentType(Enums.PaymentType orderPaymentType)
-        {
-            // Every payment type other than Cash is sent as card payment.
-            return orderPaymentType == Enums.PaymentType.Cash ? PaymentType.PayCash : PaymentType.PayCard;
-        }
+        private static TypeClose GetTypeClose(Enums.PaymentType orderPaymentType) => (TypeClose)(int)orderPaymentType;
 
         /// <summary>
-        /// Positions, the commission on sales only, payment, then close. receiptItemType is ignored
-        /// on this printer.
+        /// Each ticket becomes one receipt position carrying its agent data and item type; a
+        /// positive commission is appended last as a service position.
         /// </summary>
-        private void PrintReceipt(OrderReceiptModel model, ReceiptType receiptType)
-        {
-            _atolDriver.OpenReceipt(receiptType, model.UserPhoneOrEmail);
-            foreach (var ticket in model.TicketsInOrder)
-            {
-                _atolDriver.RegisterPosition(CreateTicketPosition(ticket, model));
-            }
-
-            if (receiptType == ReceiptType.Sales)
-            {
-                RegisterCommissionPosition(model.CompanyCommission);
-            }
-
-            _atolDriver.RegisterPayment(model.PaymentSum, GetPaymentType(model.PaymentType));
-            _atolDriver.CloseReceipt();
-        }
-
         public void PrintSellReceipt(OrderReceiptModel model, string receiptItemType)
         {
-            PrintReceipt(model, ReceiptType.Sales);
+            var receiptItemTypeEnumValue = GetReceiptItemType(receiptItemType);
+            var receipt = new Receipt()
+            {
+                TypeClose = GetTypeClose(model.PaymentType),
+                Tickets =
+                    model.TicketsInOrder.Select(t => new Ticket
+                    {
+                        Price = (decimal)t.Price,
+                        Discount = (decimal)t.Discount,
+                        Title = GetTicketPositionText(t, model),
+                        INN = t.Inn,
+                        AgentType = (int)t.AgentType,
+                        ItemType = receiptItemTypeEnumValue
+                    })
+                        .ToList()
+            };
+            AddCommissionPosition(ref receipt, model.CompanyCommission);
+
+            _shtrihMDriver.PrintSellReceipt(receipt);
         }
 
+        /// <summary>
+        /// Unlike the sell receipt, refund positions carry no INN, agent type, item type or
+        /// commission line, and receiptItemType is ignored.
+        /// </summary>
         public void PrintReturnReceipt(OrderReceiptModel model, string receiptItemType)
         {
-            PrintReceipt(model, ReceiptType.Return);
+            var receipt = new Receipt()
+            {
+                TypeClose = GetTypeClose(model.PaymentType),
+                Tickets =
+                    model.TicketsInOrder.Select(t => new Ticket
+                    {
+                        Price = (decimal)t.Price,
+                        Discount = (decimal)t.Discount,
+                        Title = GetTicketPositionText(t, model)
+                    })
+                    .ToList()
+            };
+
+            _shtrihMDriver.PrintReturnSellReceipt(receipt);
         }
 
+        /// <summary>
+        /// Corrects the whole order for its total PaymentSum in one amount, without itemised
+        /// positions.
+        /// </summary>
         public void PrintSellCorrectionReceipt(SellCorrectionReceiptModel model)
         {
-            try
+            var correctionInfo = new CorrectionInfo()
             {
-                // The correction sum is passed along with the correction details, before the
-                // receipt is opened.
-                _atolDriver.RegisterCorrectionInfo(model.CorrectionBasis, model.CorrectionDocumentNumber, model.CorrectionDocumentDate, model.CorrectionType, model.CorrectionSum);
-                _atolDriver.OpenReceipt(ReceiptType.IncomeCorrection, string.Empty);
-                var convertedPaymentType = GetPaymentType(model.ReceiptToCorrect.PaymentType);
-
-                        foreach (var ticket in model.ReceiptToCorrect.TicketsInOrder)
-                        {
-                            _atolDriver.RegisterPosition(CreateTicketPosition(ticket, model.ReceiptToCorrect));
-                        }
-
-                        _atolDriver.RegisterPayment(model.ReceiptToCorrect.PaymentSum, convertedPaymentType);
-                        _atolDriver.CloseReceipt();
-            }
-            catch (Exception e)
-            {
-                OnError($"Не удалось зарегистрировать чек в ККТ Штрих: {e.Message}");
-                _logger.Write(new {Message = "Can't register correction receipt", Exception = LoggerHelper.UnwindEx(e), e.StackTrace}, new[] { "warning", "shtrih-error" });
-                // A correction receipt left open on the device is cancelled.
-                if (!CheckDocumentClosed())
-                {
-                    _atolDriver.CancelReceipt();
-                }
-                throw;
-            }
-            finally
-            {
-                // This runs on success and on failure alike, but its result is discarded.
-                CheckDocumentClosed();
-            }
+                CorrectionBasis = model.CorrectionBasis,
+                CorrectionDate = model.CorrectionDocumentDate,
+                CorrectionType = (ShtrihDriverAdapter.Enums.CorrectionType)model.CorrectionType,
+                DocumentNumber = model.CorrectionDocumentNumber,
+                Price = (decimal)model.ReceiptToCorrect.PaymentSum,
+                TypeClose = GetTypeClose(model.ReceiptToCorrect.PaymentType)
+            };
+            _shtrihMDriver.PrintSellCorrectionReceipt(correctionInfo);
         }
 
         public void PrintLastReceipt()
         {
-            _atolDriver.PrintCopy();
+            _shtrihMDriver.PrintLastReceipt();
         }
 
         public void PrintXReport()
         {
-            _atolDriver.PrintXReportWithoutClearing();
+            _shtrihMDriver.PrintXReport();
         }
 
         public void SetCashIncome(double sum)
         {
-            _atolDriver.CashIncome(sum);
+            _shtrihMDriver.CashIncome((decimal)sum);
         }
 
         public void SetCashOutcome(double sum)
         {
-            _atolDriver.CashOutcome(sum);
+            _shtrihMDriver.CashOutcome((decimal)sum);
         }
 
         public bool CheckDocumentClosed()
         {
-            return !_atolDriver.IsDocumentOpened();
+            return _shtrihMDriver.CheckDocumentClosed();
         }
 
         public void SetEncashmentParameter(bool performEncashment)
         {
+            _shtrihMDriver.SetEncashmentParameter(performEncashment);
         }
 
-        /// <summary>
-        /// The cash balance is not read from the device; this always returns 0.
-        /// </summary>
         public double GetCashSumInCashDrawer()
         {
-            return 0;
+            return (double)_shtrihMDriver.GetCashSumInCashDrawer();
         }
 
-        /// <summary>
-        /// A non-fiscal document is opened as a receipt of type Get.
-        /// </summary>
         public void BeginNonFiscalDocument()
         {
-            _atolDriver.OpenReceipt(ReceiptType.Get, "");
+            //Not supported, так как перед печатью не обязательно проверять сквозной номер чека. 
         }
 
         public void FeedDocument(int count = 1)
         {
-            _atolDriver.PrintLines(count);
+            _shtrihMDriver.FeedDocument(count);
         }
 
         /// <summary>
-        /// Alignment is ignored and the text is printed as it is.
+        /// Alignment is ignored; the driver receives only the text.
         /// </summary>
         public void PrintText(string text, PrintAlignment alignment = PrintAlignment.Center)
         {
-            _atolDriver.PrintString(text);
+            _shtrihMDriver.PrintText(text);
         }
 
+        /// <summary>
+        /// Blank lines on both sides keep the "----8&lt;----" marker apart from the surrounding
+        /// content.
+        /// </summary>
         public void PrintCuttingLine()
         {
-            _atolDriver.Cut();
+            _shtrihMDriver.FeedDocument(1);
+            _shtrihMDriver.PrintText(CuttingLine);
+            _shtrihMDriver.FeedDocument(1);
         }
 
         public void EndNonFiscalDocument()
         {
-            _atolDriver.CloseReceipt();
+            //Not supported
         }
 
         public void BeginOrderInReceiptPart()
         {
-            FeedDocument(1);
+            PrintCuttingLine();
         }
 
         public void EndOrderInReceiptPart()
         {
-            return;
+            FeedDocument(1);
         }
 
         public void PrintInternalPicture()
         {
+            //Not supported in ShtrihM driver yet
         }
 
-        /// <summary>
-        /// The barcode is printed as plain text, not as an image.
-        /// </summary>
         public void PrintBarcodeImage(string barcode)
         {
-            _atolDriver.PrintString(barcode);
+            _shtrihMDriver.PrintBarcode(new PrintBarcodeParameters()
+            {
+                Value = barcode
+            });
         }
 
         public void PrintQrCodeImage(string qrCode, int scale)
         {
-            _atolDriver.PrintQrCode(qrCode);
-        }
-
-        /// <summary>
-        /// The values 0 to 4 map to the tax systems; anything else returns the enum's zero value,
-        /// which is cast from 0.
-        /// </summary>
-        private static TaxType IntToTaxType(int val)
-        {
-            switch (val)
+            _shtrihMDriver.PrintQR(new PrintBarcodeParameters()
             {
-                case 0:
-                    return TaxType.Common;
-                case 1:
-                    return TaxType.Simple;
-                case 2:
-                    return TaxType.SimpleSubtractive;
-                case 3:
-                    return TaxType.Imputation;
-                case 4:
-                    return TaxType.Patent;
-                default:
-                    return 0;
-            }
-
-
+                Value = qrCode,
+                Scale = scale
+            });
         }
 
-
-        #region Shtrih service checkers
-        private void ServiceStartupCheckers()
+        public ShiftStateInfo GetShiftState()
         {
-
-            // The result is not used.
-            var result = _atolDriver.GetOrCheckByte();
-
-            // Если в конце сеанса не был закрыт чек - отменить
-            if (_atolDriver.IsDocumentOpened())
-            {
-                OnError("Документ не закрыт!");
-                _atolDriver.CancelReceipt();
-            }
+            var shtrihShiftState = _shtrihMDriver.GetShiftState();
+            return new ShiftStateInfo(shtrihShiftState.ShiftIsOpened, shtrihShiftState.ShiftOpenningTime);
         }
-        #endregion
-        /// <summary>
-        /// Произошла ошибка драйвера касс
-        /// </summary>
-        /// <param name="message">Рантаймовый коммент, почему устройство все
-        /// таки не работает</param>
+
         private void OnError(string message)
         {
             Error?.Invoke(this, new ServiceErrorEventArgs(message));
         }
 
         /// <summary>
-        /// Печатает текст чека эквайринг-терминала. Текст чека можно найти в результате транзакции.
+        /// Collapses runs of spaces to one and prints each CRLF-separated line trimmed; a text with
+        /// bare LF breaks is printed as a single line.
         /// </summary>
-        /// <param name="text">Текст</param>
         public void PrintPaymentTerminalReceipt(string text)
         {
-            PrintText(text, PrintAlignment.Center);
+            text = Regex.Replace(text, "[ ]{2,}", " ");
+            string[] lines = text.Split(new[] { "\r\n" }, StringSplitOptions.None);
+
+            foreach (var item in lines)
+                _shtrihMDriver.PrintText(item.Trim());
+        }
+
+        /// <summary>
+        /// A commission of zero or below adds no position. The position has no INN and agent type
+        /// 0.
+        /// </summary>
+        private void AddCommissionPosition(ref Receipt receipt, double companyCommission)
+        {
+            if (companyCommission > 0)
+                receipt.Tickets.Add(new Ticket
+                {
+                    Price = (decimal)companyCommission,
+                    Discount = decimal.Zero,
+                    Title = CompanyCommissionLabel,
+                    AgentType = 0,
+                    ItemType = ItemType.Service
+                });
         }
     }
 }
