@@ -15,7 +15,7 @@ namespace Veltelix.Booking.ReceiptPrintingService.ReceiptPrinters
     {
         private readonly string _comPort;
         private readonly ILogger _logger;
-        private ShtrihDriver _atolDriver;
+        private ShtrihDriver _shtrihDriver;
         public event EventHandler<ServiceErrorEventArgs> Error;
 
         public string VendorName { get; } = "Shtrih";
@@ -33,8 +33,8 @@ namespace Veltelix.Booking.ReceiptPrintingService.ReceiptPrinters
         {
             try
             {
-                _atolDriver?.Close();
-                _atolDriver?.Dispose();
+                _shtrihDriver?.Close();
+                _shtrihDriver?.Dispose();
             }
             catch (Exception e)
             {
@@ -47,19 +47,19 @@ namespace Veltelix.Booking.ReceiptPrintingService.ReceiptPrinters
 
         public void Initialize()
         {
-            if (_atolDriver == null)
+            if (_shtrihDriver == null)
             {
-                _atolDriver = new ShtrihDriver(_comPort);
+                _shtrihDriver = new ShtrihDriver(_comPort);
             }
 
             // Unlike the Atol printer, an Open failure here throws straight to the caller.
-            _atolDriver.Open();
+            _shtrihDriver.Open();
             ServiceStartupCheckers();
         }
 
         public ShiftStateInfo GetShiftState()
         {
-            var shiftState = _atolDriver.GetShiftState();
+            var shiftState = _shtrihDriver.GetShiftState();
 
             // Only the Open state counts; this printer has no expired case.
             if (shiftState.ShiftState == ShiftState.Open)
@@ -72,7 +72,7 @@ namespace Veltelix.Booking.ReceiptPrintingService.ReceiptPrinters
 
         public void CheckDriverIsInitialize()
         {
-            if (_atolDriver == null)
+            if (_shtrihDriver == null)
             {
                 OnError("Драйвер Штриха не проинициализирован");
                 throw new Exception("Shtrih driver is not initialized");
@@ -81,17 +81,17 @@ namespace Veltelix.Booking.ReceiptPrintingService.ReceiptPrinters
 
         public void OperatorLogin(string operatorName, string operatorInn)
         {    
-            _atolDriver.OperatorLogin(operatorName, operatorInn);
+            _shtrihDriver.OperatorLogin(operatorName, operatorInn);
         }
 
         public void OpenShift()
         {
-            _atolDriver.OpenShift();
+            _shtrihDriver.OpenShift();
         }
 
         public void CloseShift()
         {
-            _atolDriver.CloseShift();
+            _shtrihDriver.CloseShift();
         }
 
         /// <summary>
@@ -128,7 +128,7 @@ namespace Veltelix.Booking.ReceiptPrintingService.ReceiptPrinters
         {
             if (companyCommission > 0)
             {
-                _atolDriver.RegisterPosition(CreateCommissionPosition(companyCommission));
+                _shtrihDriver.RegisterPosition(CreateCommissionPosition(companyCommission));
             }
         }
 
@@ -144,10 +144,10 @@ namespace Veltelix.Booking.ReceiptPrintingService.ReceiptPrinters
         /// </summary>
         private void PrintReceipt(OrderReceiptModel model, ReceiptType receiptType)
         {
-            _atolDriver.OpenReceipt(receiptType, model.UserPhoneOrEmail);
+            _shtrihDriver.OpenReceipt(receiptType, model.UserPhoneOrEmail);
             foreach (var ticket in model.TicketsInOrder)
             {
-                _atolDriver.RegisterPosition(CreateTicketPosition(ticket, model));
+                _shtrihDriver.RegisterPosition(CreateTicketPosition(ticket, model));
             }
 
             if (receiptType == ReceiptType.Sales)
@@ -155,8 +155,8 @@ namespace Veltelix.Booking.ReceiptPrintingService.ReceiptPrinters
                 RegisterCommissionPosition(model.CompanyCommission);
             }
 
-            _atolDriver.RegisterPayment(model.PaymentSum, GetPaymentType(model.PaymentType));
-            _atolDriver.CloseReceipt();
+            _shtrihDriver.RegisterPayment(model.PaymentSum, GetPaymentType(model.PaymentType));
+            _shtrihDriver.CloseReceipt();
         }
 
         public void PrintSellReceipt(OrderReceiptModel model, string receiptItemType)
@@ -175,17 +175,17 @@ namespace Veltelix.Booking.ReceiptPrintingService.ReceiptPrinters
             {
                 // The correction sum is passed along with the correction details, before the
                 // receipt is opened.
-                _atolDriver.RegisterCorrectionInfo(model.CorrectionBasis, model.CorrectionDocumentNumber, model.CorrectionDocumentDate, model.CorrectionType, model.CorrectionSum);
-                _atolDriver.OpenReceipt(ReceiptType.IncomeCorrection, string.Empty);
+                _shtrihDriver.RegisterCorrectionInfo(model.CorrectionBasis, model.CorrectionDocumentNumber, model.CorrectionDocumentDate, model.CorrectionType, model.CorrectionSum);
+                _shtrihDriver.OpenReceipt(ReceiptType.IncomeCorrection, string.Empty);
                 var convertedPaymentType = GetPaymentType(model.ReceiptToCorrect.PaymentType);
 
                         foreach (var ticket in model.ReceiptToCorrect.TicketsInOrder)
                         {
-                            _atolDriver.RegisterPosition(CreateTicketPosition(ticket, model.ReceiptToCorrect));
+                            _shtrihDriver.RegisterPosition(CreateTicketPosition(ticket, model.ReceiptToCorrect));
                         }
 
-                        _atolDriver.RegisterPayment(model.ReceiptToCorrect.PaymentSum, convertedPaymentType);
-                        _atolDriver.CloseReceipt();
+                        _shtrihDriver.RegisterPayment(model.ReceiptToCorrect.PaymentSum, convertedPaymentType);
+                        _shtrihDriver.CloseReceipt();
             }
             catch (Exception e)
             {
@@ -194,7 +194,7 @@ namespace Veltelix.Booking.ReceiptPrintingService.ReceiptPrinters
                 // A correction receipt left open on the device is cancelled.
                 if (!CheckDocumentClosed())
                 {
-                    _atolDriver.CancelReceipt();
+                    _shtrihDriver.CancelReceipt();
                 }
                 throw;
             }
@@ -207,27 +207,27 @@ namespace Veltelix.Booking.ReceiptPrintingService.ReceiptPrinters
 
         public void PrintLastReceipt()
         {
-            _atolDriver.PrintCopy();
+            _shtrihDriver.PrintCopy();
         }
 
         public void PrintXReport()
         {
-            _atolDriver.PrintXReportWithoutClearing();
+            _shtrihDriver.PrintXReportWithoutClearing();
         }
 
         public void SetCashIncome(double sum)
         {
-            _atolDriver.CashIncome(sum);
+            _shtrihDriver.CashIncome(sum);
         }
 
         public void SetCashOutcome(double sum)
         {
-            _atolDriver.CashOutcome(sum);
+            _shtrihDriver.CashOutcome(sum);
         }
 
         public bool CheckDocumentClosed()
         {
-            return !_atolDriver.IsDocumentOpened();
+            return !_shtrihDriver.IsDocumentOpened();
         }
 
         public void SetEncashmentParameter(bool performEncashment)
@@ -247,12 +247,12 @@ namespace Veltelix.Booking.ReceiptPrintingService.ReceiptPrinters
         /// </summary>
         public void BeginNonFiscalDocument()
         {
-            _atolDriver.OpenReceipt(ReceiptType.Get, "");
+            _shtrihDriver.OpenReceipt(ReceiptType.Get, "");
         }
 
         public void FeedDocument(int count = 1)
         {
-            _atolDriver.PrintLines(count);
+            _shtrihDriver.PrintLines(count);
         }
 
         /// <summary>
@@ -260,17 +260,17 @@ namespace Veltelix.Booking.ReceiptPrintingService.ReceiptPrinters
         /// </summary>
         public void PrintText(string text, PrintAlignment alignment = PrintAlignment.Center)
         {
-            _atolDriver.PrintString(text);
+            _shtrihDriver.PrintString(text);
         }
 
         public void PrintCuttingLine()
         {
-            _atolDriver.Cut();
+            _shtrihDriver.Cut();
         }
 
         public void EndNonFiscalDocument()
         {
-            _atolDriver.CloseReceipt();
+            _shtrihDriver.CloseReceipt();
         }
 
         public void BeginOrderInReceiptPart()
@@ -292,12 +292,12 @@ namespace Veltelix.Booking.ReceiptPrintingService.ReceiptPrinters
         /// </summary>
         public void PrintBarcodeImage(string barcode)
         {
-            _atolDriver.PrintString(barcode);
+            _shtrihDriver.PrintString(barcode);
         }
 
         public void PrintQrCodeImage(string qrCode, int scale)
         {
-            _atolDriver.PrintQrCode(qrCode);
+            _shtrihDriver.PrintQrCode(qrCode);
         }
 
         /// <summary>
@@ -331,13 +331,13 @@ namespace Veltelix.Booking.ReceiptPrintingService.ReceiptPrinters
         {
 
             // The result is not used.
-            var result = _atolDriver.GetOrCheckByte();
+            var result = _shtrihDriver.GetOrCheckByte();
 
             // Если в конце сеанса не был закрыт чек - отменить
-            if (_atolDriver.IsDocumentOpened())
+            if (_shtrihDriver.IsDocumentOpened())
             {
                 OnError("Документ не закрыт!");
-                _atolDriver.CancelReceipt();
+                _shtrihDriver.CancelReceipt();
             }
         }
         #endregion
