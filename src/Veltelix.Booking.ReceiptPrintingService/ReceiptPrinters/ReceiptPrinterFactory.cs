@@ -7,9 +7,9 @@ namespace Veltelix.Booking.ReceiptPrintingService.ReceiptPrinters
     /// Builds the printer for the configured vendor. Shtrih and Atol get the COM port; the DLL folder
     /// path is not used.
     /// </summary>
-    public static class ReceiptPrintingServiceFactory
+    public static class ReceiptPrinterFactory
     {
-        public static IReceiptPrinter GetReceiptPrintingService(string receiptPrintingServiceCom,
+        public static IReceiptPrinter GetReceiptPrinter(string receiptPrintingServiceCom,
             string receiptPrintingServiceDllFolderPath, ReceiptPrintingServiceType receiptPrintingServiceType, ILogger logger)
         {
             switch (receiptPrintingServiceType)
