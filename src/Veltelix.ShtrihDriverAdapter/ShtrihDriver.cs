@@ -345,14 +345,14 @@ namespace Veltelix.ShtrihDriverAdapter
             Driver.GetECRStatus();
             // Only mode 2 counts as an open shift; the opening time is read only then and is
             // otherwise left at default.
-            var shiftIsOpenned = Driver.ECRMode == 2;
+            var shiftIsOpened = Driver.ECRMode == 2;
             var response = new ShiftState
             {
-                ShiftIsOpened = shiftIsOpenned,
+                ShiftIsOpened = shiftIsOpened,
                 ShiftStateCode = Driver.ECRMode,
                 ShiftStateCodeDescription = Driver.ECRModeDescription
             };
-            if (shiftIsOpenned)
+            if (shiftIsOpened)
             {
                 Driver.GetIBMStatus();
                 response.ShiftOpenningTime = Driver.IBMSessionDateTime;
