@@ -345,7 +345,7 @@ namespace Veltelix.ShtrihDriverAdapter
             Driver.GetECRStatus();
             // Only mode 2 counts as an open shift; the opening time is read only then and is
             // otherwise left at default.
-            var shiftIsOpened = Driver.ECRMode == 2;
+            var shiftIsOpened = Driver.ECRMode == StateShift.Opened;
             var response = new ShiftState
             {
                 ShiftIsOpened = shiftIsOpened,
