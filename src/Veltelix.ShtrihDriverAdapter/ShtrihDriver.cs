@@ -21,7 +21,7 @@ namespace Veltelix.ShtrihDriverAdapter
 
         private const int CloseSession = 4;
 
-        private const int DocumentClosed = 8;
+        private const int DocumentOpen = 8;
 
         private const int ProductNameMaxLength = 100;
 
@@ -317,7 +317,7 @@ namespace Veltelix.ShtrihDriverAdapter
         {
             Driver.GetECRStatus();
             // Returns true when the mode is anything other than 8.
-            return Driver.ECRMode != DocumentClosed;
+            return Driver.ECRMode != DocumentOpen;
         }
 
         public void SetEncashmentParameter(bool performEncashmentParameter)
