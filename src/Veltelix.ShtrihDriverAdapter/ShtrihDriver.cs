@@ -320,12 +320,12 @@ namespace Veltelix.ShtrihDriverAdapter
             return Driver.ECRMode != DocumentOpen;
         }
 
-        public void SetEncashmentParameter(bool performEncashmentParameter)
+        public void SetEncashmentParameter(bool performEncashment)
         {
             Driver.TableNumber = 1;
             Driver.RowNumber = 1;
             Driver.FieldNumber = 2;
-            Driver.ValueOfFieldInteger = performEncashmentParameter ? 1 : 0;
+            Driver.ValueOfFieldInteger = performEncashment ? 1 : 0;
             Driver.WriteTable();
         }
 
