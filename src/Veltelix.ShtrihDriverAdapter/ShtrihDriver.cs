@@ -123,9 +123,9 @@ namespace Veltelix.ShtrihDriverAdapter
 
                 // Each ticket is one unit priced net of its discount, e.g. price 500 and discount
                 // 50 give 450.
-                var position = ticket.Price - ticket.Discount;
+                var netPrice = ticket.Price - ticket.Discount;
                 Driver.Quantity = 1;
-                Driver.Price = position;
+                Driver.Price = netPrice;
                 // Titles longer than 100 characters are cut; a null title throws.
                 Driver.StringForPrinting = SubString(ticket.Title, 0, ProductNameMaxLength);
                 Driver.PaymentItemSign = (int)ticket.ItemType;
@@ -161,9 +161,9 @@ namespace Veltelix.ShtrihDriverAdapter
             foreach (var ticket in receipt.Tickets)
             {
                 // Returns use the same net price per ticket as sales, but no agent tags are sent.
-                var position = ticket.Price - ticket.Discount;
+                var netPrice = ticket.Price - ticket.Discount;
                 Driver.Quantity = 1;
-                Driver.Price = position;
+                Driver.Price = netPrice;
                 Driver.StringForPrinting = SubString(ticket.Title, 0, ProductNameMaxLength);
                 Driver.ReturnSale();
                 CheckDevice();
