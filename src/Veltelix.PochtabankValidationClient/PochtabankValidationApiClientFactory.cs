@@ -26,7 +26,7 @@ namespace Veltelix.PochtabankValidationClient
         {
             // Disposes every cached client, so clients handed out earlier must not be used
             // afterwards.
-            foreach (var kv in _clients.Values) kv.Dispose();
+            foreach (var client in _clients.Values) client.Dispose();
             _clients.Clear();
         }
     }
