@@ -355,7 +355,7 @@ namespace Veltelix.ShtrihDriverAdapter
             if (shiftIsOpened)
             {
                 Driver.GetIBMStatus();
-                response.ShiftOpenningTime = Driver.IBMSessionDateTime;
+                response.ShiftOpeningTime = Driver.IBMSessionDateTime;
             }
             return response;   
         }

@@ -313,7 +313,7 @@ namespace Veltelix.Booking.ReceiptPrintingService.ReceiptPrinters
         public ShiftStateInfo GetShiftState()
         {
             var shtrihShiftState = _shtrihMDriver.GetShiftState();
-            return new ShiftStateInfo(shtrihShiftState.ShiftIsOpened, shtrihShiftState.ShiftOpenningTime);
+            return new ShiftStateInfo(shtrihShiftState.ShiftIsOpened, shtrihShiftState.ShiftOpeningTime);
         }
 
         private void OnError(string message)

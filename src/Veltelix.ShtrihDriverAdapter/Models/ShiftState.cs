@@ -13,6 +13,6 @@ namespace Veltelix.ShtrihDriverAdapter.Models
 
         public string ShiftStateCodeDescription { get; set; }
 
-        public DateTime ShiftOpenningTime { get; set; }
+        public DateTime ShiftOpeningTime { get; set; }
     }
 }
