@@ -27,7 +27,7 @@ namespace Veltelix.TicketMaker.ViewModel
     public class PageViewModel : BaseViewModel, IAddSaveCommandHandler
     {
         private Image _image;
-        private BaseElementViewModel _selectedItem;
+        private BaseElementViewModel _selectedElement;
         private ILogger _logger = new DefaultLogger();
         private QRElementViewModel _editingQRElement;
         private TextElementViewModel _editingTextElement;
@@ -482,38 +482,38 @@ namespace Veltelix.TicketMaker.ViewModel
         {
             get
             {
-                return _selectedItem;
+                return _selectedElement;
             }
             set
             {
-                if (_selectedItem == value)
+                if (_selectedElement == value)
                 {
                     return;
                 }
 
-                if (_selectedItem != null)
+                if (_selectedElement != null)
                 {
-                    _selectedItem.PropertyChanged -= _selectedItem_PropertyChanged;
+                    _selectedElement.PropertyChanged -= SelectedElement_PropertyChanged;
                 }
 
-                _selectedItem = value;
+                _selectedElement = value;
                 RaisePropertyChanged("SelectedElement");
 
-                if (_selectedItem != null)
+                if (_selectedElement != null)
                 {
-                    _selectedItem.PropertyChanged += _selectedItem_PropertyChanged;
+                    _selectedElement.PropertyChanged += SelectedElement_PropertyChanged;
                     //текущую ориентации нужно выставить
                     SelectedElement.Orientation = SelectedElement.Orientation;
                     // Exactly one of the three editing properties matches the element's type; the
                     // other two become null.
-                    EditingTextElement = _selectedItem as TextElementViewModel;
-                    EditingBarcodeElement = _selectedItem as BarcodeElementViewModel;
-                    EditingQRElement = _selectedItem as QRElementViewModel;
+                    EditingTextElement = _selectedElement as TextElementViewModel;
+                    EditingBarcodeElement = _selectedElement as BarcodeElementViewModel;
+                    EditingQRElement = _selectedElement as QRElementViewModel;
                 }
             }
         }
 
-        private void _selectedItem_PropertyChanged(object sender, PropertyChangedEventArgs e)
+        private void SelectedElement_PropertyChanged(object sender, PropertyChangedEventArgs e)
         {
             // While dragging, HandleCapturing redraws by itself, which avoids a redraw for every
             // property set.
