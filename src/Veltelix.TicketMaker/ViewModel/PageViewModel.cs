@@ -858,21 +858,21 @@ namespace Veltelix.TicketMaker.ViewModel
         {
             if(e.Action == NotifyCollectionChangedAction.Add)
             {
-                foreach(var x in e.NewItems.Cast<BaseElementViewModel>())
+                foreach(var element in e.NewItems.Cast<BaseElementViewModel>())
                 {
-                    x.PropertyChanged += X_PropertyChanged;
+                    element.PropertyChanged += Element_PropertyChanged;
                 }
             }
             if(e.Action == NotifyCollectionChangedAction.Remove)
             {
-                foreach(var x in e.OldItems.Cast<BaseElementViewModel>())
+                foreach(var element in e.OldItems.Cast<BaseElementViewModel>())
                 {
-                    x.PropertyChanged -= X_PropertyChanged;
+                    element.PropertyChanged -= Element_PropertyChanged;
                 }
             }
         }
 
-        private void X_PropertyChanged(object sender, PropertyChangedEventArgs e)
+        private void Element_PropertyChanged(object sender, PropertyChangedEventArgs e)
         {
             // Every element redraws when its visibility changes, even if it is not selected.
             if(e.PropertyName == "IsVisible")
