@@ -357,30 +357,30 @@ namespace Veltelix.TicketMaker.ViewModel
         /// The press point becomes the element's anchor; barcode and QR sizes are measured from it
         /// while dragging.
         /// </summary>
-        private void OnStartCapture(Point x)
+        private void OnStartCapture(Point point)
         {
             if (SelectedElement != null)
             {
                 _isCapturing = true;
-                _startCaptureX = ToElementXPosition(x.X);
-                _startCaptureY = ToElementYPosition(x.Y);
+                _startCaptureX = ToElementXPosition(point.X);
+                _startCaptureY = ToElementYPosition(point.Y);
                 DrawElements();
             }
         }
 
-        private void OnCapturing(Point x)
+        private void OnCapturing(Point point)
         {
             if (SelectedElement != null)
             {
-                HandleCapturing(x);
+                HandleCapturing(point);
             }
         }
 
-        private void OnEndCapture(Point x)
+        private void OnEndCapture(Point point)
         {
             if (SelectedElement != null)
             {
-                HandleCapturing(x);
+                HandleCapturing(point);
             }
             // Redraws caused by element changes were suppressed during the drag and resume here.
             _isCapturing = false;
@@ -390,15 +390,15 @@ namespace Veltelix.TicketMaker.ViewModel
         /// Moves the element to the cursor; for barcode and QR the anchor is restored and the drag
         /// distance becomes the size.
         /// </summary>
-        private void HandleCapturing(Point x)
+        private void HandleCapturing(Point point)
         {
-            SelectedElement.X = ToElementXPosition(x.X);
-            SelectedElement.Y = ToElementYPosition(x.Y);
+            SelectedElement.X = ToElementXPosition(point.X);
+            SelectedElement.Y = ToElementYPosition(point.Y);
             var selectedBarcode = SelectedElement as BarcodeElementViewModel;
             if (selectedBarcode != null)
             {
-                var width = ToElementXPosition(x.X) - _startCaptureX;
-                var height = ToElementYPosition(x.Y) - _startCaptureY;
+                var width = ToElementXPosition(point.X) - _startCaptureX;
+                var height = ToElementYPosition(point.Y) - _startCaptureY;
 
                 // A rotated barcode swaps axes so width runs along the drag's vertical direction,
                 // e.g. VerticalDown turns a drag of (10, 30) into width 30, height -10.
@@ -424,7 +424,7 @@ namespace Veltelix.TicketMaker.ViewModel
             var selectedQr = SelectedElement as QRElementViewModel;
             if (selectedQr != null)
             {
-                var width = ToElementXPosition(x.X) - _startCaptureX;
+                var width = ToElementXPosition(point.X) - _startCaptureX;
 
                 selectedQr.Width = width;
                 selectedQr.X = _startCaptureX;
