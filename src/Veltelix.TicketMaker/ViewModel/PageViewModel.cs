@@ -290,25 +290,25 @@ namespace Veltelix.TicketMaker.ViewModel
         {
             // The loaded configuration replaces the current layout completely, and the old
             // elements are cleared first.
-            var ttacs = FileSaver.Load();
+            var config = FileSaver.Load();
 
             Elements.Clear();
-            foreach (var element in ttacs.Elements)
+            foreach (var element in config.Elements)
             {
                 var vm = ConvertHelper.ConvertToVM(this, element);
                 Elements.Add(vm);
             }
-            ScaleX = ttacs.CalibrateX;
-            ScaleY = ttacs.CalibrateY;
-            BlankHeight = ttacs.Height;
-            BlankWidth = ttacs.Width;
-            ShiftImageX = ttacs.ShiftViewXInPixels;
-            ShiftImageY = ttacs.ShiftViewYInPixels;
+            ScaleX = config.CalibrateX;
+            ScaleY = config.CalibrateY;
+            BlankHeight = config.Height;
+            BlankWidth = config.Width;
+            ShiftImageX = config.ShiftViewXInPixels;
+            ShiftImageY = config.ShiftViewYInPixels;
             // A saved blank missing from the folder leaves SelectedBlank null, and the empty
             // generated image is used instead.
-            if (ttacs.BlankName != null)
+            if (config.BlankName != null)
             {
-                SelectedBlank = AvailableBlanks.FirstOrDefault(x => Path.GetFileName(x.Path) == ttacs.BlankName);
+                SelectedBlank = AvailableBlanks.FirstOrDefault(x => Path.GetFileName(x.Path) == config.BlankName);
             }
             DrawElements();
         }
@@ -829,11 +829,11 @@ namespace Veltelix.TicketMaker.ViewModel
             var previousImage = Image;
             if (!IsHideAllElements)
             {
-                var drawElements =
+                var elementsToDraw =
                     Elements.Where(x => x.IsVisible)
                         .Select(ConvertHelper.ConvertToElementsModel)
                         .Select(x => ElementPrepareHelper.PrepareElement(x, printingTicketModel));
-                Image = ImageDrawerHelper.CreateFromImage(image, Opacity, BlankWidth, drawElements, ScaleX, ScaleY, true);
+                Image = ImageDrawerHelper.CreateFromImage(image, Opacity, BlankWidth, elementsToDraw, ScaleX, ScaleY, true);
                 image.Dispose();
             }
             else
