@@ -172,8 +172,7 @@ namespace Veltelix.TicketMaker.ViewModel
             {
                 if (Directory.Exists(directoryPath))
                 {
-                    var blanksFolder = Directory.GetFiles(directoryPath);
-                    foreach (var img in blanksFolder)
+                    foreach (var img in Directory.GetFiles(directoryPath))
                     {
 
                         try
