@@ -24,7 +24,7 @@ namespace Veltelix.TicketMaker
         private Action<Point> _positionChangingCallback;
         private Action<Point> _positionChangedCallback;
         private Action<Point> _startChangingCallback;
-        private bool IsCapturing;
+        private bool _isCapturing;
 
         public MainWindow()
         {
@@ -39,7 +39,7 @@ namespace Veltelix.TicketMaker
 
         private void Image_MouseUp(object sender, MouseButtonEventArgs e)
         {
-            if (!IsCapturing)
+            if (!_isCapturing)
             {
                 return;
             }
@@ -59,7 +59,7 @@ namespace Veltelix.TicketMaker
                 _positionChangedCallback = null;
                 _positionChangingCallback = null;
                 _startChangingCallback = null;
-                IsCapturing = false;
+                _isCapturing = false;
             }
         }
 
@@ -67,7 +67,7 @@ namespace Veltelix.TicketMaker
         {
             // Registering a capture does not start it; tracking begins with the next press on the
             // image.
-            IsCapturing = false;
+            _isCapturing = false;
             _positionChangingCallback = positionChangingCallback;
             _positionChangedCallback = positionChangedCallback;
             _startChangingCallback = startChangingCallback;
@@ -75,7 +75,7 @@ namespace Veltelix.TicketMaker
 
         private void Image_MouseMove(object sender, MouseEventArgs e)
         {
-            if (!IsCapturing)
+            if (!_isCapturing)
             {
                 return;
             }
@@ -94,7 +94,7 @@ namespace Veltelix.TicketMaker
         {
             // Tracking is switched on by any press, even with no callbacks registered; moves and
             // releases then do nothing until callbacks are set.
-            IsCapturing = true;
+            _isCapturing = true;
             if (_startChangingCallback != null)
             {
                 Point p = e.GetPosition(image);
