@@ -31,9 +31,8 @@ namespace Veltelix.TicketMaker
             InitializeComponent();
             this.Loaded += MainWindow_Loaded;
 
-            // The doubled semicolons are empty statements and have no effect.
-            image.MouseMove += Image_MouseMove; ;
-            image.MouseDown += Image_MouseDown; ;
+            image.MouseMove += Image_MouseMove;
+            image.MouseDown += Image_MouseDown;
             image.MouseUp += Image_MouseUp;
         }
 
