@@ -103,8 +103,7 @@ namespace Veltelix.TicketMaker
 
             var getEventsResult = JsonConvert.DeserializeObject<GetEventsResult>(res);
 
-            var foundEvents = getEventsResult.Data;
-            return foundEvents;
+            return getEventsResult.Data;
         }
 
     }
