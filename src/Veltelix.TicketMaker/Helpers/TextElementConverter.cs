@@ -33,7 +33,7 @@ namespace Veltelix.TicketMaker.Helpers
     public static TextElementViewModel CreateElementVmFromElement(IAddSaveCommandHandler commandHandler, Element e)
     {
       // Loaded elements are always made visible.
-      var model = new TextElementViewModel(commandHandler)
+      var vm = new TextElementViewModel(commandHandler)
       {
         Font = e.Text.Font,
         Text = e.Text.Value,
@@ -45,16 +45,16 @@ namespace Veltelix.TicketMaker.Helpers
       };
 
       // First throws if no entry in Orientations matches the saved orientation.
-      model.Orientation = model.Orientations.First(x => x.Orientation == e.Orientation);
+      vm.Orientation = vm.Orientations.First(x => x.Orientation == e.Orientation);
       // These are set after the initializer, so they are assigned after Orientation.
-      model.IsBold = e.Text.IsBold;
-      model.IsItalics = e.Text.IsItalics;
-      model.MaxLineCount = e.Text.MaxLineCount;
-      model.MaxLineWidth = e.Text.MaxLineWidth;
+      vm.IsBold = e.Text.IsBold;
+      vm.IsItalics = e.Text.IsItalics;
+      vm.MaxLineCount = e.Text.MaxLineCount;
+      vm.MaxLineWidth = e.Text.MaxLineWidth;
       // IsAge on the view model and IsInCircle on the element are the same flag, mapped both ways.
-      model.IsAge = e.Text.IsInCircle;
+      vm.IsAge = e.Text.IsInCircle;
 
-      return model;
+      return vm;
     }
   }
 }
