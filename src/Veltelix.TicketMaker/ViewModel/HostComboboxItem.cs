@@ -12,6 +12,10 @@ namespace Veltelix.TicketMaker.ViewModel
     /// </summary>
     public interface ICursorCapture
     {
+        /// <summary>
+        /// Each callback receives a point: the first when a change starts, the second while it moves,
+        /// the third when it ends.
+        /// </summary>
         void CaptureOnTicket(System.Action<Point> startChangingCallback, System.Action<Point> positionChangingCallback, System.Action<Point> positionChangedCallback);
     }
 }
